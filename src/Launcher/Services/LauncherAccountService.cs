@@ -334,8 +334,10 @@ public sealed partial class LauncherAccountService : IDisposable
                 return new(null, account is null ? reply.Message : "Не удалось подтвердить текущую сессию аккаунта.",
                     reply.RequiresTwoFactor);
             Current = account;
+            _token = ReadText(reply.Root, "access_token");
             ConfirmPresence(true);
             TrySavePreferences(nickname, remember);
+            if (remember && _token is not null) SaveSession(_token);
             // A device token is stored only when the user asked to be remembered, and only if it
             // has the exact expected shape.
             if (remember)
