@@ -149,12 +149,12 @@ public partial class MainWindow : Window
         // starts to fade in.
         await Dispatcher.Yield(DispatcherPriority.DataBind);
         if (_closing || generation != _pageGeneration) return;
-        if (!await LauncherMotion.FadeAsync(PageCurtain, 1, 180, cancellationOnly: true)
+        if (!await LauncherMotion.FadeAsync(PageCurtain, 1, 180)
             || _closing || generation != _pageGeneration)
             return;
         // Pages are swapped only while the curtain is fully opaque (180 ms in, 240 ms out).
         ApplyPageVisibility();
-        if (!await LauncherMotion.FadeAsync(PageCurtain, 0, 240, cancellationOnly: true)
+        if (!await LauncherMotion.FadeAsync(PageCurtain, 0, 240)
             || _closing || generation != _pageGeneration)
             return;
         PageCurtain.Visibility = Visibility.Collapsed;

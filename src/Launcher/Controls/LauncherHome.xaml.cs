@@ -107,12 +107,12 @@ public partial class LauncherHome : UserControl
 
         // The scene's live overlay paints beside the cache and rides the same
         // fade as the rest of the scene.
-        LauncherMotion.FadeAsync(SceneLive, shown ? 1 : 0, 1500, useTransform: true);
+        LauncherMotion.FadeAsync(SceneLive, shown ? 1 : 0, 1500);
 
         BlurPicture(!shown);
         // Only the scene canvas signals completion; the live overlay's fade
         // runs unawaited.
-        return LauncherMotion.FadeAsync(SceneCanvas, shown ? 1 : 0, 1500, useTransform: true);
+        return LauncherMotion.FadeAsync(SceneCanvas, shown ? 1 : 0, 1500);
     }
 
     // Blurs the living picture while the scene is hidden and eases the blur

@@ -27,7 +27,7 @@ namespace Garvira.Launcher.Controls
         internal static readonly List<string> Shown = new();
         internal static bool Muted;
 
-        public static void Show(string title, string detail, Action open)
+        public static void Show(string title, string detail, Action? open)
         {
             if (Muted)
             {

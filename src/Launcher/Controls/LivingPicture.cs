@@ -213,6 +213,6 @@ public sealed class LivingPicture : Grid
     /// The GIF delay is in hundredths of a second, and a missing delay counts as 5. The result is
     /// floored at 20 ms, so a delay of 0 gives 20 ms and 4 gives 40 ms.
     /// </summary>
-    private static int Delay(BitmapFrame frame)
+    internal static int Delay(BitmapFrame frame)
         => Math.Max(20, (frame.Metadata is BitmapMetadata metadata && metadata.GetQuery("/grctlext/Delay") is ushort delay ? delay : (ushort)5) * 10);
 }

@@ -22,6 +22,15 @@ public sealed class LauncherSettings
     public LauncherPathSettings Paths { get; init; } = new();
 }
 
+/// <summary>Launcher account sign-in settings.</summary>
+public sealed class AuthenticationSettings
+{
+    /// <summary>Gets the sign-in mode: "Server" signs in on the GARVIRA site, "LocalPreview" stays on this machine.</summary>
+    public string Mode { get; init; } = "Server";
+    /// <summary>Gets the HTTPS origin of the GARVIRA site that signs accounts in.</summary>
+    public string ApiOrigin { get; init; } = "https://garvira.example/";
+}
+
 /// <summary>Launcher version settings.</summary>
 public sealed class LauncherInfoSettings
 {

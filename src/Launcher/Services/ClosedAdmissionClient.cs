@@ -86,6 +86,8 @@ public sealed record ClosedGameStatus(
 
 public sealed class ClosedAdmissionUnavailableException : IOException
 {
+    public ClosedAdmissionUnavailableException(HttpStatusCode status) : base("Closed game admission is unavailable.") => StatusCode = status;
+
     public HttpStatusCode StatusCode { get; }
 }
 

@@ -65,7 +65,7 @@ public sealed class CurrentGameBuildService(
         var clock = Stopwatch.StartNew();
         // Lines are handled synchronously on the producer's thread, so the deadline sees each line
         // before the watchdog next asks Expired.
-        var lineProgress = new InlineProgress(line =>
+        var lineProgress = new InlineLogProgress(line =>
         {
             // Producer output must not push the UI context before watchdog state is updated.
             deadline.Observe(line, clock.Elapsed.TotalSeconds);
@@ -199,17 +199,6 @@ public sealed class CurrentGameBuildService(
         stream.Seek(Math.Max(0, stream.Length - 262_144), SeekOrigin.Begin);
         using var reader = new StreamReader(stream, Encoding.UTF8);
         return reader.ReadToEnd();
-    }
-
-    /// <summary>
-    /// Unlike Progress&lt;T&gt;, this calls back inline without posting to a captured
-    /// synchronisation context.
-    /// </summary>
-    sealed class InlineProgress(Action<string> callback) : IProgress<string>
-    {
-        readonly Action<string> _callback = callback;
-
-        public void Report(string value) => _callback(value);
     }
 }
 

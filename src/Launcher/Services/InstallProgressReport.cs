@@ -1,7 +1,28 @@
+using System.Text.Json;
+
 namespace Garvira.Launcher.Services;
 
 public sealed record InstallProgressReport(int Stage, long Bytes, long Total)
 {
+    private static readonly JsonSerializerOptions JsonOptions = new() { PropertyNameCaseInsensitive = true };
+
+    /// <summary>
+    /// Reads the progress file the update helper rewrites ({"stage","bytes","total"}). Returns
+    /// null while the file is absent, locked or half-written.
+    /// </summary>
+    public static InstallProgressReport? Read(string path)
+    {
+        try
+        {
+            using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+            return JsonSerializer.Deserialize<InstallProgressReport>(stream, JsonOptions);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
+        {
+            return null;
+        }
+    }
+
     /// <summary>
     /// A Total of zero or less gives 0%.
     /// </summary>

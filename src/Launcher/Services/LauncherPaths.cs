@@ -135,7 +135,7 @@ public sealed class LauncherPaths
             profile.Port.ToString()
         ]);
         return new ProcessCommand(
-            executable, args, root, RunHidden: false, AllowOverride: false);
+            executable, args, root, CaptureOutput: false, KillOnOwnerExit: false);
     }
 
     private static string FindLauncherRoot()

@@ -26,7 +26,7 @@ public sealed class ProcessRunner {
     public async Task<(string Output, int ExitCode)> RunCaptureOnlyAsync(LauncherCommand command, TimeSpan timeout, CancellationToken cancellationToken = default) {
         // Only the first non-blank output line is returned, trimmed. With no such line, an empty
         // string is returned.
-        var lines=new ConcurrentQueue<string>(); var result=await RunAsync(command,timeout,new InlineProgress(lines.Enqueue),cancellationToken); return (lines.FirstOrDefault(line=>!string.IsNullOrWhiteSpace(line))?.Trim()??string.Empty,result.ExitCode);
+        var lines=new ConcurrentQueue<string>(); var result=await RunAsync(command,timeout,new InlineLogProgress(lines.Enqueue),cancellationToken); return (lines.FirstOrDefault(line=>!string.IsNullOrWhiteSpace(line))?.Trim()??string.Empty,result.ExitCode);
     }
     /// <summary>
     /// This method is not async, so it blocks synchronously on disposing the log when start fails.

@@ -179,5 +179,7 @@ public sealed class PublicGameTicketClient : IPublicGameTicketIssuer, IDisposabl
 
 public sealed class PublicAdmissionUnavailableException : IOException
 {
+    public PublicAdmissionUnavailableException(HttpStatusCode status) : base("Public admission is unavailable.") => StatusCode = status;
+
     public HttpStatusCode StatusCode { get; }
 }

@@ -186,7 +186,7 @@ public sealed partial class SiteClientDownloadClient(HttpClient http, string pub
                         value.GetProperty(name).ValueKind is not JsonValueKind.True and not JsonValueKind.False))
                     throw new InvalidDataException("Некорректные права аккаунта.");
                 return new(value.GetProperty("downloadAllowed").GetBoolean()
-                        ? ClientDownloadPermission.Allowed : ClientDownloadPermission.Forbidden,
+                        ? ClientDownloadPermission.Allowed : ClientDownloadPermission.Denied,
                     value.GetProperty("publicationAvailable").GetBoolean(),
                     value.GetProperty("joinAllowed").GetBoolean(), value.GetProperty("banned").GetBoolean());
             }
@@ -201,7 +201,7 @@ public sealed partial class SiteClientDownloadClient(HttpClient http, string pub
                 and not JsonValueKind.False)
             throw new InvalidDataException("Некорректные права скачивания.");
         return new(root.GetProperty("downloadAllowed").GetBoolean()
-            ? ClientDownloadPermission.Allowed : ClientDownloadPermission.Forbidden,
+            ? ClientDownloadPermission.Allowed : ClientDownloadPermission.Denied,
             root.GetProperty("publicationAvailable").GetBoolean());
     }
     public async Task<SignedArtifact> ReadManifestAsync(string bearer, CancellationToken token)

@@ -41,7 +41,7 @@ public partial class LauncherViewModel : ObservableObject
             long recovered = await Task.Run(new LauncherSelfUpdateService(_paths).RecoverGameDownloads);
             if (recovered > 0)
                 Logs.Append("Продолжение загрузки игры: возвращено " +
-                    SizeCaption(recovered, recovered, useGigabytes: true) + " из прошлой версии лаунчера.");
+                    SizeCaption(recovered, recovered, true) + " из прошлой версии лаунчера.");
             // Not awaited, so startup never observes exceptions from this cleanup.
             _ = Task.Run(() =>
             {

@@ -257,6 +257,26 @@ public partial class LauncherViewModel : ObservableObject
             : left.TotalMinutes >= 1 ? $"{(int)left.TotalMinutes} мин" : "меньше минуты";
         return " · осталось ≈ " + text;
     }
+    private static readonly System.Globalization.CultureInfo Russian = System.Globalization.CultureInfo.GetCultureInfo("ru-RU");
+    /// <summary>
+    /// Like LauncherNewsImage's client: no redirects, no cookies. LauncherNewsClient sets its own
+    /// five-second limit per read.
+    /// </summary>
+    private static readonly HttpClient NewsHttp = new(new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false });
+    /// <summary>
+    /// «Позже» hides an offer for this long; the offer comes back with the next check after it.
+    /// </summary>
+    private static readonly TimeSpan UpdateOfferSnooze = TimeSpan.FromHours(24);
+    /// <summary>
+    /// What the player sees for each stage of a public launch. A stage not listed is shown as is.
+    /// </summary>
+    private static readonly IReadOnlyDictionary<string, string> PublicLaunchSteps = new Dictionary<string, string>(StringComparer.Ordinal)
+    {
+        ["Проверка установленного выпуска"] = "Шаг 1 из 4: проверка файлов игры",
+        ["Проверка учётной записи и разрешения на вход"] = "Шаг 2 из 4: проверка доступа к игре",
+        ["Запуск клиента"] = "Шаг 3 из 4: запуск игры",
+        ["Ожидание окна игры"] = "Шаг 4 из 4: ожидание окна игры",
+    };
     /// <summary>
     /// The unit depends on the total, not on the value: below 1 GiB total everything is in MB.
     /// Example: 367001600 bytes gives 350.0 МБ.
