@@ -25,12 +25,9 @@ public static class ClosedTestAdmissionTicket
     public const int MaximumLifetimeSeconds = 90;
     public const int MaximumEnvelopeBytes = 8 * 1024;
 
-    private const string P256Oid = "1.2.840.10045.3.1.7";
     private const string SubjectPrefix = "https://issuer.example/|";
     private static readonly UTF8Encoding StrictUtf8 = new(false, true);
-    private static readonly byte[] PrefixBytes = Encoding.ASCII.GetBytes(SigningPrefix);
-    private static readonly string[] EnvelopeMembers =
-        ["Schema", "KeyId", "Payload", "Signature"];
+    private static readonly AdmissionTicketRules Rules = new(Denied, SubjectPrefix, SigningPrefix);
     private static readonly string[] ClaimMembers =
     [
         "Schema", "ContractId", "Purpose", "Issuer", "Audience", "ServerId",
@@ -50,12 +47,12 @@ public static class ClosedTestAdmissionTicket
         DateTimeOffset now)
     {
         ValidateScope(scope);
-        if (key == null || !ValidKeyId(keyId))
+        if (key == null || !Rules.ValidKeyId(keyId))
         {
             throw Denied();
         }
 
-        RequireP256(key);
+        Rules.RequireP256(key);
         var claims = new ClosedTestAdmissionClaims(
             PayloadSchema, ContractId, Purpose, Issuer, Audience, ServerId,
             scope.Instance, scope.Port, scope.Protocol, AdmissionVersion,
@@ -78,9 +75,9 @@ public static class ClosedTestAdmissionTicket
         }
 
         byte[] signature = key.SignData(
-            SigningInput(signedBytes), HashAlgorithmName.SHA256,
+            Rules.SigningInput(signedBytes), HashAlgorithmName.SHA256,
             DSASignatureFormat.Rfc3279DerSequence);
-        RequireDerSignature(signature);
+        Rules.RequireDerSignature(signature);
         var envelope = new ClosedTestAdmissionEnvelope(
             1, keyId, payload, Convert.ToBase64String(signature));
         string text = JsonSerializer.Serialize(envelope);
@@ -136,56 +133,23 @@ public static class ClosedTestAdmissionTicket
         ClosedTestAdmissionScope scope,
         DateTimeOffset now)
     {
-        using JsonDocument document = ParseExactObject(ticketUtf8, EnvelopeMembers);
-        JsonElement envelope = document.RootElement;
-        // Envelope Schema is 1, separate from the payload Schema 3 written in Issue.
-        if (Integer(envelope, "Schema") != 1)
-        {
-            throw Denied();
-        }
+        byte[] payload = Rules.VerifiedPayload(ticketUtf8, trustedPublicKeys);
 
-        string keyId = Text(envelope, "KeyId");
-        if (!ValidKeyId(keyId) || !trustedPublicKeys.TryGetValue(keyId, out string publicKey))
-        {
-            throw Denied();
-        }
-
-        // At most 4096 Base64 characters, which is up to 3072 payload bytes. The signature limit
-        // of 256 characters is narrowed further to 72 bytes by the DER check.
-        byte[] payload = DecodeBase64(Text(envelope, "Payload"), 4096);
-        byte[] signature = DecodeBase64(Text(envelope, "Signature"), 256);
-        RequireDerSignature(signature);
-        byte[] publicDer = DecodeBase64(publicKey, 1024);
-        using ECDsa key = ECDsa.Create();
-        // Any bytes left after the SubjectPublicKeyInfo reject the key instead of being ignored.
-        key.ImportSubjectPublicKeyInfo(publicDer, out int read);
-        if (read != publicDer.Length)
-        {
-            throw Denied();
-        }
-
-        RequireP256(key);
-        // The signature is checked over the payload bytes exactly as received, before the claims
-        // are parsed. JSON formatting and member order never need to be reproduced.
-        if (!key.VerifyData(SigningInput(payload), signature,
-                HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence))
-        {
-            throw Denied();
-        }
-
-        using JsonDocument claimsDocument = ParseExactObject(payload, ClaimMembers);
+        using JsonDocument claimsDocument = Rules.ParseExactObject(payload, ClaimMembers);
         JsonElement value = claimsDocument.RootElement;
         var claims = new ClosedTestAdmissionClaims(
-            Integer(value, "Schema"), Text(value, "ContractId"), Text(value, "Purpose"),
-            Text(value, "Issuer"), Text(value, "Audience"), Text(value, "ServerId"),
-            Text(value, "Instance"), Integer(value, "Port"), Text(value, "Protocol"),
-            Integer(value, "AdmissionVersion"), Text(value, "EndpointHost"),
-            Text(value, "Transport"), Text(value, "TransportAuthentication"),
-            Text(value, "TlsServerName"), Text(value, "TrustAnchorSha256"),
-            Long(value, "TrustConfigurationEpoch"), Text(value, "ClientBuildSha256"),
-            Text(value, "Subject"), Text(value, "Name"), Text(value, "Mode"),
-            Long(value, "SessionVersion"), Long(value, "IssuedAt"),
-            Long(value, "ExpiresAt"), Text(value, "Nonce"));
+            Rules.Integer(value, "Schema"), Rules.Text(value, "ContractId"),
+            Rules.Text(value, "Purpose"), Rules.Text(value, "Issuer"),
+            Rules.Text(value, "Audience"), Rules.Text(value, "ServerId"),
+            Rules.Text(value, "Instance"), Rules.Integer(value, "Port"),
+            Rules.Text(value, "Protocol"), Rules.Integer(value, "AdmissionVersion"),
+            Rules.Text(value, "EndpointHost"), Rules.Text(value, "Transport"),
+            Rules.Text(value, "TransportAuthentication"), Rules.Text(value, "TlsServerName"),
+            Rules.Text(value, "TrustAnchorSha256"), Rules.Long(value, "TrustConfigurationEpoch"),
+            Rules.Text(value, "ClientBuildSha256"), Rules.Text(value, "Subject"),
+            Rules.Text(value, "Name"), Rules.Text(value, "Mode"),
+            Rules.Long(value, "SessionVersion"), Rules.Long(value, "IssuedAt"),
+            Rules.Long(value, "ExpiresAt"), Rules.Text(value, "Nonce"));
         ValidateClaims(claims, scope, now);
         return claims;
     }
@@ -207,7 +171,7 @@ public static class ClosedTestAdmissionTicket
 
     public static string OwnerIdentity(ClosedTestAdmissionClaims claims)
     {
-        if (claims == null || claims.Mode != "Server" || !ValidSubject(claims.Subject))
+        if (claims == null || claims.Mode != "Server" || !Rules.ValidSubject(claims.Subject))
         {
             throw Denied();
         }
@@ -215,8 +179,7 @@ public static class ClosedTestAdmissionTicket
         // The result depends only on Subject, so renaming or a new session version keeps the same
         // 64-character uppercase hex identity. The prefix keeps these hashes apart from other
         // SHA-256 uses of the same subject.
-        return Convert.ToHexString(SHA256.HashData(
-            StrictUtf8.GetBytes("garvira-account-owner-v1|Server|" + claims.Subject)));
+        return Rules.OwnerIdentity(claims.Subject);
     }
 
     private static void ValidateScope(ClosedTestAdmissionScope scope)
@@ -224,11 +187,11 @@ public static class ClosedTestAdmissionTicket
         // Instance must be 32 lowercase hex characters, while both SHA-256 values must be 64
         // uppercase characters. The port is fixed at 18777 and the host must equal TlsServerName.
         if (scope == null ||
-            !Hex(scope.Instance, 32, false) || scope.Port != 18777 ||
+            !Rules.Hex(scope.Instance, 32, false) || scope.Port != 18777 ||
             scope.Protocol != Protocol || !ValidHost(scope.EndpointHost) ||
-            !Hex(scope.TrustAnchorSha256, 64, true) ||
+            !Rules.Hex(scope.TrustAnchorSha256, 64, true) ||
             scope.TrustConfigurationEpoch <= 0 ||
-            !Hex(scope.ClientBuildSha256, 64, true))
+            !Rules.Hex(scope.ClientBuildSha256, 64, true))
         {
             throw Denied();
         }
@@ -253,13 +216,13 @@ public static class ClosedTestAdmissionTicket
             claims.TrustAnchorSha256 != scope.TrustAnchorSha256 ||
             claims.TrustConfigurationEpoch != scope.TrustConfigurationEpoch ||
             claims.ClientBuildSha256 != scope.ClientBuildSha256 ||
-            claims.Mode != "Server" || !ValidSubject(claims.Subject) ||
+            claims.Mode != "Server" || !Rules.ValidSubject(claims.Subject) ||
             string.IsNullOrWhiteSpace(claims.Name) || claims.Name.Length > 191 ||
-            HasControl(claims.Name) || claims.SessionVersion <= 0 ||
+            Rules.HasControl(claims.Name) || claims.SessionVersion <= 0 ||
             claims.IssuedAt < t - 90 || claims.IssuedAt > t + 5 ||
             claims.ExpiresAt <= t || claims.ExpiresAt <= claims.IssuedAt ||
             claims.ExpiresAt > claims.IssuedAt + 90 ||
-            !Hex(claims.Nonce, 48, true))
+            !Rules.Hex(claims.Nonce, 48, true))
         {
             throw Denied();
         }
@@ -269,314 +232,7 @@ public static class ClosedTestAdmissionTicket
         StrictUtf8.GetByteCount(claims.Name);
     }
 
-    private static JsonDocument ParseExactObject(ReadOnlySpan<byte> utf8, string[] members)
-    {
-        if (utf8.IsEmpty)
-        {
-            throw Denied();
-        }
-
-        // The strict decoder throws on malformed UTF-8 before any JSON parsing.
-        StrictUtf8.GetCharCount(utf8);
-        ValidateEscapedStrings(utf8);
-        // A span cannot be kept by the returned document, so the bytes are copied into an array it
-        // can own.
-        JsonDocument document = JsonDocument.Parse(utf8.ToArray(),
-            new JsonDocumentOptions { MaxDepth = 8 });
-        try
-        {
-            if (document.RootElement.ValueKind != JsonValueKind.Object)
-            {
-                throw Denied();
-            }
-
-            // JsonDocument keeps duplicate members, so duplicates are caught here. Together with
-            // the count check, the object must hold each listed member exactly once and none of
-            // them null.
-            var allowed = new HashSet<string>(members, StringComparer.Ordinal);
-            var seen = new HashSet<string>(StringComparer.Ordinal);
-            foreach (JsonProperty property in document.RootElement.EnumerateObject())
-            {
-                if (!allowed.Contains(property.Name) || !seen.Add(property.Name) ||
-                    property.Value.ValueKind == JsonValueKind.Null)
-                {
-                    throw Denied();
-                }
-            }
-
-            if (seen.Count != allowed.Count)
-            {
-                throw Denied();
-            }
-
-            return document;
-        }
-        catch
-        {
-            document.Dispose();
-            throw;
-        }
-    }
-
-    private static void ValidateEscapedStrings(ReadOnlySpan<byte> utf8)
-    {
-        var reader = new Utf8JsonReader(utf8, new JsonReaderOptions { MaxDepth = 8 });
-        while (reader.Read())
-        {
-            if (reader.TokenType is not JsonTokenType.PropertyName and not JsonTokenType.String)
-            {
-                continue;
-            }
-
-            ReadOnlySpan<byte> raw = reader.ValueSpan;
-            for (int i = 0; i < raw.Length; i++)
-            {
-                if (raw[i] != '\\')
-                {
-                    continue;
-                }
-
-                if (++i >= raw.Length)
-                {
-                    throw Denied();
-                }
-
-                if (raw[i] != 'u')
-                {
-                    continue;
-                }
-
-                char unit = EscapedCodeUnit(raw, i + 1);
-                i += 4;
-                if (char.IsLowSurrogate(unit))
-                {
-                    throw Denied();
-                }
-                if (char.IsHighSurrogate(unit))
-                {
-                    // After the first escape, i sits on its last hex digit. The low half must
-                    // follow at i+1..i+6 as a backslash, a 'u' and four digits, so i+6 has to be
-                    // inside the span.
-                    if (i + 6 >= raw.Length || raw[i + 1] != '\\' || raw[i + 2] != 'u' ||
-                        !char.IsLowSurrogate(EscapedCodeUnit(raw, i + 3)))
-                    {
-                        throw Denied();
-                    }
-
-                    i += 6;
-                }
-            }
-        }
-    }
-
-    private static char EscapedCodeUnit(ReadOnlySpan<byte> raw, int offset)
-    {
-        if (offset + 4 > raw.Length)
-        {
-            throw Denied();
-        }
-
-        int value = 0;
-        for (int i = offset; i < offset + 4; i++)
-        {
-            byte digit = raw[i];
-            int part = digit is >= (byte)'0' and <= (byte)'9' ? digit - '0' :
-                digit is >= (byte)'a' and <= (byte)'f' ? digit - 'a' + 10 :
-                digit is >= (byte)'A' and <= (byte)'F' ? digit - 'A' + 10 : -1;
-            if (part < 0)
-            {
-                throw Denied();
-            }
-
-            value = (value * 16) + part;
-        }
-
-        return (char)value;
-    }
-
-    private static string Text(JsonElement value, string name)
-    {
-        JsonElement property = value.GetProperty(name);
-        if (property.ValueKind != JsonValueKind.String)
-        {
-            throw Denied();
-        }
-
-        return property.GetString() ?? throw Denied();
-    }
-
-    private static int Integer(JsonElement value, string name)
-    {
-        if (!value.GetProperty(name).TryGetInt32(out int number))
-        {
-            throw Denied();
-        }
-
-        return number;
-    }
-
-    private static long Long(JsonElement value, string name)
-    {
-        if (!value.GetProperty(name).TryGetInt64(out long number))
-        {
-            throw Denied();
-        }
-
-        return number;
-    }
-
-    private static byte[] DecodeBase64(string text, int maximumCharacters)
-    {
-        if (string.IsNullOrEmpty(text) || text.Length > maximumCharacters)
-        {
-            throw Denied();
-        }
-
-        byte[] bytes = Convert.FromBase64String(text);
-        // Re-encoding must reproduce the input exactly. This rejects whitespace, missing padding
-        // and non-zero trailing bits, so each byte string has one accepted text form.
-        if (bytes.Length == 0 || !string.Equals(
-                Convert.ToBase64String(bytes), text, StringComparison.Ordinal))
-        {
-            throw Denied();
-        }
-
-        return bytes;
-    }
-
-    /// <summary>
-    /// The signature covers the ASCII prefix plus the payload. A signature made by the same key
-    /// over the bare payload, or under another prefix, does not verify.
-    /// </summary>
-    private static byte[] SigningInput(ReadOnlySpan<byte> payload)
-    {
-        byte[] input = new byte[PrefixBytes.Length + payload.Length];
-        PrefixBytes.CopyTo(input, 0);
-        payload.CopyTo(input.AsSpan(PrefixBytes.Length));
-        return input;
-    }
-
-    private static void RequireP256(ECDsa key)
-    {
-        if (key.KeySize != 256 ||
-            key.ExportParameters(false).Curve.Oid.Value != P256Oid)
-        {
-            throw Denied();
-        }
-    }
-
-    private static void RequireDerSignature(byte[] signature)
-    {
-        // DER ECDSA signatures over P-256 range from 8 bytes (30 06 02 01 xx 02 01 xx) to 72 bytes
-        // (30 46, then two 02 21 headers each with a 33-byte integer).
-        if (signature.Length is < 8 or > 72)
-        {
-            throw Denied();
-        }
-
-        try
-        {
-            AsnReader outer = new(signature, AsnEncodingRules.DER);
-            AsnReader sequence = outer.ReadSequence();
-            RequirePositiveScalar(sequence.ReadIntegerBytes().Span);
-            RequirePositiveScalar(sequence.ReadIntegerBytes().Span);
-            sequence.ThrowIfNotEmpty();
-            outer.ThrowIfNotEmpty();
-        }
-        catch (AsnContentException)
-        {
-            throw Denied();
-        }
-    }
-
-    private static void RequirePositiveScalar(ReadOnlySpan<byte> scalar)
-    {
-        // A 33-byte scalar is allowed only as a zero pad in front of a byte with its top bit set.
-        // A clear top bit keeps the INTEGER positive, and an all-zero value rejects below.
-        if (scalar.Length is < 1 or > 33 || (scalar[0] & 0x80) != 0 ||
-            (scalar.Length == 33 && scalar[0] != 0))
-        {
-            throw Denied();
-        }
-
-        foreach (byte value in scalar)
-        {
-            if (value != 0)
-            {
-                return;
-            }
-        }
-
-        throw Denied();
-    }
-
-    private static bool ValidSubject(string subject)
-    {
-        if (subject == null || subject.Length > 256 ||
-            !subject.StartsWith(SubjectPrefix, StringComparison.Ordinal))
-        {
-            return false;
-        }
-
-        ReadOnlySpan<char> number = subject.AsSpan(SubjectPrefix.Length);
-        if (number.IsEmpty || number[0] == '0')
-        {
-            return false;
-        }
-
-        ulong value = 0;
-        foreach (char character in number)
-        {
-            if (character is < '0' or > '9' || number.Length > 10)
-            {
-                return false;
-            }
-
-            value = (value * 10) + (uint)(character - '0');
-        }
-
-        return value > 0 && value <= uint.MaxValue;
-    }
-
-    private static bool ValidKeyId(string keyId) =>
-        keyId != null && keyId.Length is >= 1 and <= 64 &&
-        Array.TrueForAll(keyId.ToCharArray(), c =>
-            (c is >= 'A' and <= 'Z') || (c is >= 'a' and <= 'z') ||
-            (c is >= '0' and <= '9') || c == '-');
-
     private static bool ValidHost(string host) => host == TlsServerName;
-
-    private static bool Hex(string text, int length, bool uppercase)
-    {
-        if (text == null || text.Length != length)
-        {
-            return false;
-        }
-
-        foreach (char c in text)
-        {
-            if (!((c is >= '0' and <= '9') ||
-                (uppercase ? c is >= 'A' and <= 'F' : c is >= 'a' and <= 'f')))
-            {
-                return false;
-            }
-        }
-
-        return true;
-    }
-
-    private static bool HasControl(string text)
-    {
-        foreach (char c in text)
-        {
-            if (char.IsControl(c))
-            {
-                return true;
-            }
-        }
-
-        return false;
-    }
 
     /// <summary>
     /// Every rejection uses one message, so a caller's error text does not reveal which check
