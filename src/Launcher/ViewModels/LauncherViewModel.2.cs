@@ -384,6 +384,10 @@ public partial class LauncherViewModel : ObservableObject
     [ObservableProperty] private string _accountName = "";
     [ObservableProperty] private string _authMessage = "";
     [ObservableProperty] private string _clientPackageSize = "-";
+    /// <summary>
+    /// TransferStageCaption depends on AvailableClientVersion, UpdateProgress, IsBusy and
+    /// ClientStatus; any new input to it needs its own NotifyPropertyChangedFor here.
+    /// </summary>
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(GameUpdateNotice))]
     [NotifyPropertyChangedFor(nameof(TransferStageCaption))]
@@ -400,6 +404,10 @@ public partial class LauncherViewModel : ObservableObject
     [ObservableProperty] private string _endpoint = "127.0.0.1:7777";
     [ObservableProperty] private string _serverStatus = "Проверка сервера";
     [ObservableProperty] private string _serverResponse = "";
+    /// <summary>
+    /// One change here refreshes four dependent captions, so assign ServerState through the
+    /// generated property.
+    /// </summary>
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(ServerStateCaption))]
     [NotifyPropertyChangedFor(nameof(WorldStateWord))]
@@ -418,7 +426,15 @@ public partial class LauncherViewModel : ObservableObject
     [ObservableProperty] private string _notice = "";
     [ObservableProperty] private string _lastCheck = "-";
     [ObservableProperty] private string _diagnostics = "";
+    /// <summary>
+    /// The toolkit generates a public property for each field marked like this, named without
+    /// the underscore and capitalized. Set that property rather than the field, since only the
+    /// property raises change notifications.
+    /// </summary>
     [ObservableProperty] private string[] _releaseNotes = [];
+    /// <summary>
+    /// Bindings to GameActionCaption refresh whenever the play caption changes.
+    /// </summary>
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(GameActionCaption))]
     private string _playCaption = "ИГРАТЬ";

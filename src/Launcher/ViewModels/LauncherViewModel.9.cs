@@ -6,131 +6,14 @@ using System.Security.Cryptography;
 using Garvira.Launcher.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using CommunityToolkit.Mvvm.Messaging;
 
 namespace Garvira.Launcher.ViewModels;
 
 public partial class LauncherViewModel : ObservableObject
 {
-    [ObservableProperty]
-    private bool _sharingActive;
-
-    [ObservableProperty]
-    private string _sharingState;
-
-    [ObservableProperty]
-    private bool _updateOfferOpen;
-
-    [ObservableProperty]
-    private string _updateOfferTitle;
-
-    [ObservableProperty]
-    private string _updateOfferText;
-
-    [ObservableProperty]
-    private string[] _updateOfferNotes;
-
-    [ObservableProperty]
-    private string _updateOfferCurrent;
-
-    [ObservableProperty]
-    private string _updateOfferNext;
-
-    [ObservableProperty]
-    private string _updateOfferAccept;
-
-    [ObservableProperty]
-    private bool _updateOfferIsFailure;
-
-    private AsyncRelayCommand? signOutCommand;
-    private RelayCommand? openSiteCommand;
-    private RelayCommand? openDiscordCommand;
-    private RelayCommand? openRegistrationCommand;
-    private RelayCommand? openPasswordRecoveryCommand;
-    private RelayCommand? cancelVerificationCommand;
-    private AsyncRelayCommand? verifyClientCommand;
-    private AsyncRelayCommand? playCommand;
-    private RelayCommand? cancelPreparationCommand;
-    private AsyncRelayCommand? checkUpdatesCommand;
-    private AsyncRelayCommand? checkUpdatesNowCommand;
-    private AsyncRelayCommand? installLauncherCommand;
-    private AsyncRelayCommand? installPanelCommand;
-    private AsyncRelayCommand? installClientCommand;
-    private AsyncRelayCommand? saveSettingsCommand;
-    private RelayCommand? cancelSettingsCommand;
-    private RelayCommand? openServerPanelCommand;
-    private RelayCommand? openLogsCommand;
-    private AsyncRelayCommand? diagnoseCommand;
-    private RelayCommand? askDeleteGameCommand;
-    private RelayCommand? cancelDeleteGameCommand;
-    private AsyncRelayCommand? confirmDeleteGameCommand;
-    private RelayCommand? chooseGameDirectoryCommand;
-    private RelayCommand? cancelGameDirectoryCommand;
-    private AsyncRelayCommand? confirmGameDirectoryCommand;
-    private RelayCommand? toggleTransferPauseCommand;
-    private RelayCommand? cancelClientTransferCommand;
-    private RelayCommand? showPresentationSettingsCommand;
-
-    /// <summary>
-    /// Each command is built on first access and cached. Its CanExecute predicate is read only when
-    /// the command is told to re-check, which is why the change hooks below call
-    /// NotifyCanExecuteChanged or NotifyInstallCommands.
-    /// </summary>
-    public IAsyncRelayCommand SignOutCommand => signOutCommand ??= new AsyncRelayCommand(SignOutAsync);
-
-    public IRelayCommand OpenSiteCommand => openSiteCommand ??= new RelayCommand(OpenSite);
-
-    public IRelayCommand OpenDiscordCommand => openDiscordCommand ??= new RelayCommand(OpenDiscord);
-
-    public IRelayCommand OpenRegistrationCommand => openRegistrationCommand ??= new RelayCommand(OpenRegistration);
-
-    public IRelayCommand OpenPasswordRecoveryCommand => openPasswordRecoveryCommand ??= new RelayCommand(OpenPasswordRecovery);
-
-    public IRelayCommand CancelVerificationCommand => cancelVerificationCommand ??= new RelayCommand(CancelVerification, () => IsVerifying);
-
-    public IAsyncRelayCommand VerifyClientCommand => verifyClientCommand ??= new AsyncRelayCommand(VerifyClientAsync, () => CanVerifyClient);
-
-    public IAsyncRelayCommand PlayCommand => playCommand ??= new AsyncRelayCommand(PlayAsync, CanPlay);
-
-    public IRelayCommand CancelPreparationCommand => cancelPreparationCommand ??= new RelayCommand(CancelPreparation, CanCancelPreparation);
-
-    public IAsyncRelayCommand CheckUpdatesCommand => checkUpdatesCommand ??= new AsyncRelayCommand(CheckUpdatesAsync);
-
-    public IAsyncRelayCommand CheckUpdatesNowCommand => checkUpdatesNowCommand ??= new AsyncRelayCommand(CheckUpdatesNowAsync, () => CanUpdateLauncherNow);
-
-    public IAsyncRelayCommand InstallLauncherCommand => installLauncherCommand ??= new AsyncRelayCommand(InstallLauncherAsync, () => CanInstallLauncher);
-
-    public IAsyncRelayCommand InstallPanelCommand => installPanelCommand ??= new AsyncRelayCommand(InstallPanelAsync, () => CanInstallPanel);
-
-    public IAsyncRelayCommand InstallClientCommand => installClientCommand ??= new AsyncRelayCommand(InstallClientAsync, () => CanInstallClient);
-
-    public IAsyncRelayCommand SaveSettingsCommand => saveSettingsCommand ??= new AsyncRelayCommand(SaveSettingsAsync);
-
-    public IRelayCommand CancelSettingsCommand => cancelSettingsCommand ??= new RelayCommand(CancelSettings);
-
-    public IRelayCommand OpenServerPanelCommand => openServerPanelCommand ??= new RelayCommand(OpenServerPanel, CanOpenServerPanel);
-
-    public IRelayCommand OpenLogsCommand => openLogsCommand ??= new RelayCommand(OpenLogs);
-
-    public IAsyncRelayCommand DiagnoseCommand => diagnoseCommand ??= new AsyncRelayCommand(DiagnoseAsync);
-
-    public IRelayCommand AskDeleteGameCommand => askDeleteGameCommand ??= new RelayCommand(AskDeleteGame, CanDeleteGame);
-
-    public IRelayCommand CancelDeleteGameCommand => cancelDeleteGameCommand ??= new RelayCommand(CancelDeleteGame);
-
-    public IAsyncRelayCommand ConfirmDeleteGameCommand => confirmDeleteGameCommand ??= new AsyncRelayCommand(ConfirmDeleteGameAsync);
-
-    public IRelayCommand ChooseGameDirectoryCommand => chooseGameDirectoryCommand ??= new RelayCommand(ChooseGameDirectory);
-
-    public IRelayCommand CancelGameDirectoryCommand => cancelGameDirectoryCommand ??= new RelayCommand(CancelGameDirectory);
-
-    public IAsyncRelayCommand ConfirmGameDirectoryCommand => confirmGameDirectoryCommand ??= new AsyncRelayCommand(ConfirmGameDirectoryAsync);
-
-    public IRelayCommand ToggleTransferPauseCommand => toggleTransferPauseCommand ??= new RelayCommand(ToggleTransferPause, () => IsClientTransferActive);
-
-    public IRelayCommand CancelClientTransferCommand => cancelClientTransferCommand ??= new RelayCommand(CancelClientTransfer, () => IsClientTransferActive);
-
-    public IRelayCommand ShowPresentationSettingsCommand => showPresentationSettingsCommand ??= new RelayCommand(ShowPresentationSettings);
+    // Each command is built on first access and cached. Its CanExecute predicate is read only when
+    // the command is told to re-check, which is why the change hooks below call
+    // NotifyCanExecuteChanged or NotifyInstallCommands.
 
     partial void OnHasSessionChanged(bool value)
     {

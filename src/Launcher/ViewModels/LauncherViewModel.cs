@@ -66,17 +66,28 @@ public partial class LauncherViewModel : ObservableObject
 	private bool _offerIsLauncher;
 	private SignedArtifact? _fullDownloadOffer;
 
+	/// <summary>
+	/// Setting the generated IsBusy property, not the field, is what refreshes TransferStageCaption
+	/// and ShowHomeProgress and re-queries PlayCommand's CanExecute.
+	/// </summary>
 	[ObservableProperty]
 	[NotifyCanExecuteChangedFor(nameof(PlayCommand))]
 	[NotifyPropertyChangedFor(nameof(TransferStageCaption))]
 	[NotifyPropertyChangedFor(nameof(ShowHomeProgress))]
 	private bool _isBusy;
+	/// <summary>
+	/// ServerReady, ClientRunning and IsBusy together gate PlayCommand; each re-queries it on
+	/// change.
+	/// </summary>
 	[ObservableProperty]
 	[NotifyCanExecuteChangedFor(nameof(PlayCommand))]
 	private bool _serverReady;
 	[ObservableProperty]
 	[NotifyCanExecuteChangedFor(nameof(PlayCommand))]
 	private bool _clientRunning;
+	/// <summary>
+	/// Nullable; OnlineCaption is also refreshed by ServerState.
+	/// </summary>
 	[ObservableProperty]
 	[NotifyPropertyChangedFor(nameof(OnlineCaption))]
 	private int? _worldPlayers;
@@ -94,6 +105,9 @@ public partial class LauncherViewModel : ObservableObject
 	private bool _requiresTwoFactor;
 	[ObservableProperty]
 	private bool _rememberAccount;
+	/// <summary>
+	/// Changing UpdateAvailable re-queries CheckUpdatesNowCommand.
+	/// </summary>
 	[ObservableProperty]
 	[NotifyCanExecuteChangedFor(nameof(CheckUpdatesNowCommand))]
 	private bool _updateAvailable;
@@ -108,6 +122,11 @@ public partial class LauncherViewModel : ObservableObject
 	[NotifyPropertyChangedFor(nameof(TransferPercentCaption))]
 	[NotifyPropertyChangedFor(nameof(HomeProgressPercent))]
 	private double _transferPercent;
+	/// <summary>
+	/// Each change to the step also raises change notifications for the five DeleteGame names
+	/// below, so bindings to them re-read their values. A further value derived from the step
+	/// needs its own entry here, or its binding stays stale.
+	/// </summary>
 	[ObservableProperty]
 	[NotifyPropertyChangedFor(nameof(DeleteGameOpen), nameof(DeleteGameTitle), nameof(DeleteGameText), nameof(DeleteGameAccept), nameof(DeleteGameDeleting))]
 	private int _deleteGameStep;

@@ -1,7 +1,7 @@
 using System.Globalization;
 using Garvira.Desktop.Shared;
 using CommunityToolkit.Mvvm.ComponentModel;
-namespace Garvira.Desktop.UI;
+namespace Garvira.Launcher.ViewModels;
 /// <summary>
 /// The settings page's editable copy of the profile. Edits stay here until the caller saves them;
 /// Reload discards them and reads the stored profile again.
