@@ -538,6 +538,120 @@ public partial class LauncherViewModel : ObservableObject
         return InstallAsync(envelope);
     }
 
+    /// <summary>
+    /// Installs a signed package. A player's game comes by delta from the installed files, or whole
+    /// when there are none, when the delta would save nothing or when full is asked for; the update
+    /// helper then installs it from the download, which is deleted afterwards. Launcher, server
+    /// panel and the developer's game come from the update source through SignedUpdate.PrepareAsync
+    /// and the helper's workspace mode.
+    /// </summary>
+    private async Task InstallAsync(SignedArtifact? package, bool full = false)
+    {
+        if (package is null || IsBusy) return;
+        UpdateArtifact artifact;
+        try { artifact = SignedUpdate.Verify(package); }
+        catch (Exception error) { Notice = error.Message; return; }
+        bool playerGame = artifact.Product == "Game" && _paths.Settings.PlayerInstallation;
+        string name = artifact.Product == "Game" ? "игры" : artifact.Product == "Launcher" ? "лаунчера" : "панели сервера";
+        _installingProduct = artifact.Product;
+        IsBusy = true; TransferPercent = 0; Notice = "";
+        UpdateProgress = "Подготовка установки " + name + " " + artifact.Version + "…";
+        Logs.Append(UpdateProgress);
+        string? failure = null;
+        try
+        {
+            PreparedUpdate? prepared = null;
+            if (playerGame)
+            {
+                string workspace = SiteClientDownloadClient.DownloadsWorkspace(_paths.Profiles.WorkspaceRoot, _paths.ClientRoot);
+                IProgress<double> transfer = new Progress<double>(percent =>
+                {
+                    if (IsClientTransferActive) TransferPercent = percent;
+                });
+                if (!full && HasClientFiles)
+                {
+                    DeltaPreparation delta = await PrepareDeltaAsync(workspace, package, artifact, transfer);
+                    // A full download has been offered instead.
+                    if (delta is null) return;
+                    if (delta.Outcome == DeltaOutcome.Prepared) prepared = delta.Update;
+                    else Logs.Append("Частичное обновление не подходит (" + delta.Outcome + "): скачивается вся игра.");
+                }
+                prepared ??= await DownloadFullClientAsync(workspace, package, artifact, transfer);
+                UpdateProgress = "Установка игры " + artifact.Version + "…";
+                SetInstallingGame(true, artifact.Version);
+                try
+                {
+                    PlayerGameUpdateService updater = new(_paths);
+                    await updater.RunAsync(updater.CreateStartInfo(prepared), _closing.Token);
+                }
+                finally { SetInstallingGame(false); }
+                DeleteDownload(prepared);
+            }
+            else
+            {
+                prepared = await SignedUpdate.PrepareAsync(_paths.Profiles.WorkspaceRoot, package, _updates.Source,
+                    new Progress<double>(percent =>
+                    {
+                        TransferPercent = percent;
+                        UpdateProgress = "Загрузка " + name + " " + artifact.Version + ": " + percent.ToString("0") + "%";
+                    }), _closing.Token);
+                UpdateProgress = "Установка " + name + " " + artifact.Version + "…";
+                string helper = Path.Combine(_paths.LauncherRoot, "Updater", "GARVIRA DesktopUpdater.exe");
+                System.Diagnostics.ProcessStartInfo start = new(helper)
+                {
+                    UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = Path.GetDirectoryName(helper),
+                };
+                foreach (string argument in new[] { "--workspace", _paths.Profiles.WorkspaceRoot, "--manifest", prepared.EnvelopePath,
+                    "--package", prepared.PackagePath }) start.ArgumentList.Add(argument);
+                // The launcher is replaced once this process has exited; the helper waits for it
+                // and starts the new launcher.
+                bool self = artifact.Product == "Launcher";
+                if (self) { start.ArgumentList.Add("--parent"); start.ArgumentList.Add(Environment.ProcessId.ToString(CultureInfo.InvariantCulture)); }
+                using System.Diagnostics.Process process = System.Diagnostics.Process.Start(start)
+                    ?? throw new IOException("Не удалось запустить установку.");
+                if (self) { UpdateExitRequested?.Invoke(); return; }
+                await process.WaitForExitAsync(_closing.Token);
+                if (process.ExitCode != 0)
+                {
+                    string report = Path.Combine(_paths.Profiles.WorkspaceRoot, "Desktop Shared", "updates", "last-install.json");
+                    using var document = File.Exists(report) ? System.Text.Json.JsonDocument.Parse(File.ReadAllBytes(report)) : null;
+                    throw new IOException(document?.RootElement.TryGetProperty("error", out var error) == true
+                        ? error.GetString() : "Установка " + name + " не завершена.");
+                }
+                // The developer's game is checked file by file against the package it came from.
+                if (artifact.Product == "Game")
+                    await ClientVerificationService.VerifyPreparedAsync(prepared, _paths.ClientRoot,
+                        new Progress<VerificationStatus>(status => { TransferPercent = status.Percent; UpdateProgress = status.Message; }),
+                        _closing.Token);
+            }
+            TransferPercent = 100;
+            UpdateProgress = (artifact.Product == "Game" ? "Игра " : "Обновление ") + artifact.Version + " установлено.";
+            Logs.Append(UpdateProgress);
+            ToastRequested?.Invoke("Установка завершена", UpdateProgress);
+        }
+        catch (NotEnoughDiskSpaceException space) { failure = DiskSpaceText(space); }
+        catch (OperationCanceledException) when (!_closing.IsCancellationRequested)
+        {
+            failure = "Загрузка остановлена. Скачанное сохранено: нажмите «" + DownloadCaption + "», чтобы продолжить.";
+        }
+        catch (OperationCanceledException) { }
+        catch (Exception error) { failure = error.Message; }
+        finally
+        {
+            _installingProduct = "";
+            IsBusy = false;
+        }
+        if (failure is not null)
+        {
+            TransferPercent = 0;
+            UpdateProgress = Notice = failure;
+            Logs.Append("Установка " + name + ": " + failure);
+            ToastRequested?.Invoke("Установка не завершена", failure);
+        }
+        await RefreshAsync();
+        NotifyInstallCommands();
+    }
+
     internal static string DiskSpaceText(NotEnoughDiskSpaceException space)
     {
         // Decimal gigabytes rounded to a whole number in ru-RU: 12_400_000_000 bytes gives "12
