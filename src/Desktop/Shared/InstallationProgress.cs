@@ -73,3 +73,62 @@ public static class VerifiedFileCache {
         return loaded;
     }
 }
+/// <summary>
+/// Progress of one install. Nothing is reported until the transaction binds it; from then on
+/// every change rewrites the progress file that the launcher polls ({"stage","bytes","total"},
+/// bytes and total counted within the current stage) and prints a GARVIRA_INSTALL_PROGRESS line
+/// with the run's running totals for InstallProgressWatch.
+/// </summary>
+public sealed class InstallationProgress {
+    const string Prefix = "GARVIRA_INSTALL_PROGRESS ";
+    readonly object gate = new();
+    readonly string run = Guid.NewGuid().ToString("N");
+    bool bound;
+    string? file;
+    long sequence, bytes, total, processedBytes, completedFiles;
+    int stage;
+    internal void Bind(string? progressFile) {
+        lock (gate) { bound = true; file = progressFile; }
+    }
+    /// <summary>
+    /// Stages 1-6: preparation, assembling files, checking files (3 and 4), replacing the previous
+    /// version, trial start. Byte counts restart with each stage.
+    /// </summary>
+    public void Stage(int value) {
+        lock (gate) { stage = value; bytes = 0; total = 0; Publish(); }
+    }
+    public void Advance(long bytes, long files) {
+        lock (gate) { this.bytes += bytes; processedBytes += bytes; completedFiles += files; Publish(); }
+    }
+    public void Measure(long completedBytes, long totalBytes) {
+        lock (gate) {
+            // Only growth counts towards the run's processed bytes, so that total never goes back.
+            processedBytes += Math.Max(0, completedBytes - bytes);
+            bytes = completedBytes; total = totalBytes;
+            Publish();
+        }
+    }
+    /// <summary>
+    /// SHA-256 of the rest of the stream; every block read is reported as processed bytes.
+    /// </summary>
+    public static async Task<byte[]> HashAsync(Stream stream, InstallationProgress? progress) {
+        using var hash = System.Security.Cryptography.IncrementalHash.CreateHash(System.Security.Cryptography.HashAlgorithmName.SHA256);
+        var buffer = new byte[1024 * 1024];
+        int read;
+        while ((read = await stream.ReadAsync(buffer)) > 0) {
+            hash.AppendData(buffer, 0, read);
+            progress?.Advance(read, 0);
+        }
+        return hash.GetHashAndReset();
+    }
+    void Publish() {
+        if (!bound) return;
+        sequence++;
+        // A progress file that cannot be written is skipped; it must not fail the install.
+        try {
+            if (file is not null)
+                DesktopProfileStore.AtomicWrite(file, System.Text.Json.JsonSerializer.Serialize(new { stage, bytes, total }));
+        } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
+        Console.WriteLine(Prefix + System.Text.Json.JsonSerializer.Serialize(new { run, sequence, stage, processedBytes, completedFiles }));
+    }
+}
