@@ -69,7 +69,7 @@ public class PeerMeeting
         probe.DefaultRequestHeaders.UserAgent.ParseAdd(AppDiagnostics.UserAgent);
         using HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, PeerMeeting.WhoAmIPath);
         System.Diagnostics.Debug.WriteLine(AppDiagnostics.MaskAuth(string.Concat(PeerMeeting.WhoAmIPath, " ", bearer() ?? "")));
-        request.Headers.Authorization = System.Net.Http.Headers.AuthenticationHeaderValue.Parse(bearer()!);
+        request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", bearer());
         using HttpResponseMessage response = await probe.SendAsync(request, token);
         // Endpoint accepts only ports 1024 to 65535 and an IPv4 or IPv6 literal; anything else
         // yields null and the throw below.
@@ -186,7 +186,7 @@ public class PeerMeeting
         using HttpRequestMessage request = new HttpRequestMessage(method, path);
         string value = bearer() ?? "";
         System.Diagnostics.Debug.WriteLine(Launcher.Services.AppDiagnostics.MaskAuth(string.Concat(method.Method, ' ', path, ' ', value)));
-        request.Headers.Authorization = System.Net.Http.Headers.AuthenticationHeaderValue.Parse(value); // request copy only (LESSONS §4a.5)
+        request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", value); // request copy only (LESSONS §4a.5)
         if (body is not null)
         {
             request.Content = System.Net.Http.Json.JsonContent.Create(body);

@@ -235,8 +235,8 @@ public sealed class PeerSeeder : IAsyncDisposable
         while (!token.IsCancellationRequested)
         {
             TimeSpan wait;
-            using (var reply = await meeting.CallAsync(HttpMethod.Get,
-                $"/api/garvira/v1/client/peers/inbox?release={release}", null, token))
+            using (var reply = await Quiet(meeting.CallAsync(HttpMethod.Get,
+                $"/api/garvira/v1/client/peers/inbox?release={release}", null, token), token))
             {
                 if (reply is null) { silent++; }
                 else
@@ -300,10 +300,10 @@ public sealed class PeerSeeder : IAsyncDisposable
             // while the site looks it up.
             using var reserve = PeerMeeting.Bind(remote.AddressFamily, 0);
             var local = ((IPEndPoint)reserve.LocalEndPoint!).Port;
-            var seen = await meeting.WhoAmIAsync(local, token);
+            var seen = await Quiet(meeting.WhoAmIAsync(local, token), token);
             if (seen is null) return;
-            using var answered = await meeting.CallAsync(HttpMethod.Post,
-                $"/api/garvira/v1/client/peers/meet/{meet}/answer", new { port = seen.Port }, token);
+            using var answered = await Quiet(meeting.CallAsync(HttpMethod.Post,
+                $"/api/garvira/v1/client/peers/meet/{meet}/answer", new { port = seen.Port }, token), token);
             if (answered is null) return;
             await PeerMeeting.PunchAsync(local, remote, PeerMeeting.PunchWindow, token, socket =>
             {
@@ -343,6 +343,18 @@ public sealed class PeerSeeder : IAsyncDisposable
         }
         catch (Exception exc) when (exc is HttpRequestException or OperationCanceledException or JsonException or InvalidOperationException)
         { return null; }
+    }
+
+    /// <summary>
+    /// The meeting service throws when it fails; here that counts as the silence (<c>null</c>) the
+    /// inbox and the meeting expect. Cancelling the seeder itself still passes through.
+    /// </summary>
+    private static async Task<T?> Quiet<T>(Task<T> call, CancellationToken token) where T : class
+    {
+        try { return await call; }
+        catch (Exception exc) when (exc is HttpRequestException or InvalidOperationException or JsonException
+            or System.Security.Authentication.AuthenticationException
+            || exc is OperationCanceledException && !token.IsCancellationRequested) { return null; }
     }
 
     private static StringContent JsonContent(object value) =>
@@ -422,14 +434,14 @@ public sealed class PeerSeeder : IAsyncDisposable
             .ToDictionary(group => group.Key, group => group.First()[1].Trim(),
                 StringComparer.OrdinalIgnoreCase);
         var path = request[1].StartsWith("/garvira/blobs/", StringComparison.Ordinal)
-            ? request[1][12..] : "";
+            ? request[1][15..] : "";
         if (path.Length != 64 || !path.All(Uri.IsHexDigit))
         {
             await Plain(stream, 404, "", token);
             return false;
         }
         if (!headers.TryGetValue("Authorization", out var authorization)
-            || !authorization.StartsWith("GarviraPeer ", StringComparison.Ordinal) || !passCheck(authorization[9..]))
+            || !authorization.StartsWith("GarviraPeer ", StringComparison.Ordinal) || !passCheck(authorization[12..]))
         {
             await Plain(stream, 403, "", token);
             return false;
