@@ -32,10 +32,10 @@ internal class Program
         try{string? GetOption(string name)=>Array.IndexOf(args,name) is var i&&i>=0&&i+1<args.Length?args[i+1]:null;
             if(GetOption("--workspace") is {} ws)workspace=Path.GetFullPath(ws);
             bool testClientStorage=args.Contains("--test-client-storage"),localSigning=args.Contains("--local-test-signing"),localVerifyOnly=args.Contains("--local-test-signing-verify-only");
-            if(localSigning)LocalTestUpdateTrust.AssertScope(workspace);
             // The verify-only mode writes to its own report name, so it never overwrites the last
             // real install result.
             report=Path.Combine(workspace!,"Desktop Shared","updates",localVerifyOnly?"last-local-signature-verification.json":"last-install.json");
+            if(localSigning)LocalTestUpdateTrust.AssertScope(workspace);
             if(args.Contains("--recover-only")){report=Path.Combine(workspace!,"Desktop Shared","updates","last-recovery.json");
                 var recoveryProduct=GetOption("--product")??throw new ArgumentException("Recovery requires a product.");
                 if(testClientStorage&&recoveryProduct!="Game")throw new InvalidDataException("Only Game supports test storage.");
