@@ -5,7 +5,7 @@ using System.Text.Json;
 namespace Garvira.Desktop.Shared;
 
 /// <summary>
-/// Checks signed update envelopes (ECDSA P-256, SHA-256, DER signature over the UTF-8 payload)
+/// Checks signed update envelopes (ECDSA P-256 with SHA-256 over the UTF-8 JSON payload)
 /// and the packages they describe.
 /// </summary>
 public static class SignedUpdate
@@ -30,10 +30,13 @@ public static class SignedUpdate
     public static UpdateArtifact Verify(SignedArtifact signed, string publicKeySpkiBase64)
     {
         byte[] payload = Encoding.UTF8.GetBytes(signed.Payload);
+        byte[] signature = Convert.FromBase64String(signed.Signature);
         using ECDsa key = ECDsa.Create();
         key.ImportSubjectPublicKeyInfo(Convert.FromBase64String(publicKeySpkiBase64), out _);
-        if (key.KeySize != 256 || !key.VerifyData(payload, Convert.FromBase64String(signed.Signature),
-                HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence))
+        // The signature may come DER-encoded, as the other envelopes carry it, or as plain r|s.
+        if (key.KeySize != 256
+            || !key.VerifyData(payload, signature, HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence)
+            && !key.VerifyData(payload, signature, HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation))
         {
             throw new InvalidDataException("Подпись пакета недействительна.");
         }
