@@ -5,8 +5,8 @@ using System.Text.Json;
 namespace Garvira.Desktop.Shared;
 
 /// <summary>
-/// Checks signed update envelopes (ECDSA P-256 with SHA-256 over the UTF-8 JSON payload)
-/// and the packages they describe.
+/// Checks signed update envelopes (ECDSA P-256 with SHA-256, DER signature over the UTF-8 JSON
+/// payload, as the other envelopes sign) and the packages they describe.
 /// </summary>
 public static class SignedUpdate
 {
@@ -33,10 +33,8 @@ public static class SignedUpdate
         byte[] signature = Convert.FromBase64String(signed.Signature);
         using ECDsa key = ECDsa.Create();
         key.ImportSubjectPublicKeyInfo(Convert.FromBase64String(publicKeySpkiBase64), out _);
-        // The signature may come DER-encoded, as the other envelopes carry it, or as plain r|s.
         if (key.KeySize != 256
-            || !key.VerifyData(payload, signature, HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence)
-            && !key.VerifyData(payload, signature, HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation))
+            || !key.VerifyData(payload, signature, HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence))
         {
             throw new InvalidDataException("Подпись пакета недействительна.");
         }
