@@ -31,11 +31,14 @@ public static class GameInstallationLayout
 
     public static string ValidateSelected(string launcherRoot, string gameRoot) => ValidateRoot(gameRoot, launcherRoot);
 
-    /// <summary>A developer workspace is a folder that holds "GARVIRA Dev"; path or any folder above it counts.</summary>
+    /// <summary>
+    /// A developer workspace is, as for DesktopProfileStore.FindWorkspace, a folder that holds
+    /// "Desktop Shared"; path or any folder above it counts.
+    /// </summary>
     public static bool IsInDeveloperWorkspace(string path)
     {
         for (string? folder = Path.GetFullPath(path); folder is not null; folder = Path.GetDirectoryName(folder))
-            if (Directory.Exists(Path.Combine(folder, "GARVIRA Dev"))) return true;
+            if (Directory.Exists(Path.Combine(folder, "Desktop Shared"))) return true;
         return false;
     }
 
