@@ -58,7 +58,7 @@ public sealed partial class SiteClientDownloadClient
         bool allowPeer)
     {
         if (allowPeer && _peers is { } peers
-            && await peers.OpenAsync(file.Sha256.ToLowerInvariant(), offset, token) is ({ } fromPeer, { } peer))
+            && await peers.OpenAsync(file.Sha256.ToLowerInvariant(), offset, token) is ({ } fromPeer, _, { } peer))
         {
             try { return (fromPeer, BodyStart(fromPeer, file, offset), peer); }
             catch { fromPeer.Dispose(); peers.Fail(peer); }
