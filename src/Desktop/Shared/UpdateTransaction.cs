@@ -147,7 +147,7 @@ public sealed class UpdateTransaction
     /// <summary>
     /// Installs a delta folder: every file of its signed garvira-files.json comes from the
     /// folder's blobs or, when unchanged, from a file of the installed build with the same hash.
-    /// Each file is hashed as it is copied. Returns the backup of the replaced folder.
+    /// Each copied file is hashed. Returns the backup of the replaced folder.
     /// </summary>
     public async Task<string> ApplyDeltaAsync(string deltaDirectory, UpdateArtifact artifact, Func<string, Task<bool>> verifyStartup,
         SignedArtifact signed, InstallationProgress progress)
