@@ -44,20 +44,7 @@ public static class AvatarAnimation
             var at = TimeSpan.Zero;
             foreach (var source in frames)
             {
-                var left = Convert.ToInt32(source.Metadata is BitmapMetadata m ? m.GetQuery("/imgdesc/Left") ?? 0 : 0);
-                var top = Convert.ToInt32(source.Metadata is BitmapMetadata m2 ? m2.GetQuery("/imgdesc/Top") ?? 0 : 0);
-                var rgba = new FormatConvertedBitmap(source, PixelFormats.Bgra32, null, 0);
-                var frameWidth = rgba.PixelWidth;
-                var frameHeight = rgba.PixelHeight;
-                if (row.Length < frameWidth * frameHeight) row = new uint[frameWidth * frameHeight];
-                rgba.CopyPixels(row, frameWidth * 4, 0);
-                for (var line = 0; line < frameHeight && top + line < height; line++)
-                {
-                    var from = row.AsSpan(line * frameWidth, Math.Min(frameWidth, width - left));
-                    var to = canvas.AsSpan((top + line) * width + left, from.Length);
-                    // Fully transparent pixels keep what the canvas already holds.
-                    for (var i = 0; i < from.Length; i++) if (from[i] >> 24 != 0) to[i] = from[i];
-                }
+                LivingPicture.Composite(source, canvas, width, height, ref row);
                 for (var line = 0; line < cropSide; line++)
                     canvas.AsSpan((cropTop + line) * width + cropLeft, cropSide).CopyTo(square.AsSpan(line * cropSide));
                 BitmapSource frame = BitmapSource.Create(cropSide, cropSide, 96, 96, PixelFormats.Bgra32, null, square, cropSide * 4);

@@ -167,23 +167,7 @@ public sealed class LivingPicture : Grid
                     due = clock.ElapsedMilliseconds;
                 }
                 var source = frames[index];
-                var left = Convert.ToInt32(source.Metadata is BitmapMetadata m ? m.GetQuery("/imgdesc/Left") ?? 0 : 0);
-                var top = Convert.ToInt32(source.Metadata is BitmapMetadata m2 ? m2.GetQuery("/imgdesc/Top") ?? 0 : 0);
-                var rgba = new FormatConvertedBitmap(source, PixelFormats.Bgra32, null, 0);
-                var frameWidth = rgba.PixelWidth;
-                var frameHeight = rgba.PixelHeight;
-                // The row buffer only grows and is reused across frames.
-                if (row.Length < frameWidth * frameHeight) row = new uint[frameWidth * frameHeight];
-                rgba.CopyPixels(row, frameWidth * 4, 0);
-                for (var y = 0; y < frameHeight && top + y < height; y++)
-                {
-                    // Clips each row at the right edge of the canvas. The loop condition drops
-                    // rows below the bottom edge.
-                    var from = row.AsSpan(y * frameWidth, Math.Min(frameWidth, width - left));
-                    var to = canvas.AsSpan((top + y) * width + left, from.Length);
-                    // Fully transparent pixels keep what the canvas already holds.
-                    for (var x = 0; x < from.Length; x++) if (from[x] >> 24 != 0) to[x] = from[x];
-                }
+                Composite(source, canvas, width, height, ref row);
                 var wait = due - clock.ElapsedMilliseconds;
                 if (wait > 0) Thread.Sleep((int)wait);
                 else if (wait < -500) due = clock.ElapsedMilliseconds;
@@ -206,6 +190,31 @@ public sealed class LivingPicture : Grid
         {
             // Any of these failures stops the animation for good; the still stays visible.
             _failed = true;
+        }
+    }
+
+    /// <summary>
+    /// Draws one GIF frame at its offset over the canvas of the logical screen; AvatarAnimation
+    /// composites its frames the same way.
+    /// </summary>
+    internal static void Composite(BitmapFrame source, uint[] canvas, int width, int height, ref uint[] row)
+    {
+        var left = Convert.ToInt32(source.Metadata is BitmapMetadata m ? m.GetQuery("/imgdesc/Left") ?? 0 : 0);
+        var top = Convert.ToInt32(source.Metadata is BitmapMetadata m2 ? m2.GetQuery("/imgdesc/Top") ?? 0 : 0);
+        var rgba = new FormatConvertedBitmap(source, PixelFormats.Bgra32, null, 0);
+        var frameWidth = rgba.PixelWidth;
+        var frameHeight = rgba.PixelHeight;
+        // The row buffer only grows and is reused across frames.
+        if (row.Length < frameWidth * frameHeight) row = new uint[frameWidth * frameHeight];
+        rgba.CopyPixels(row, frameWidth * 4, 0);
+        for (var y = 0; y < frameHeight && top + y < height; y++)
+        {
+            // Clips each row at the right edge of the canvas. The loop condition drops
+            // rows below the bottom edge.
+            var from = row.AsSpan(y * frameWidth, Math.Min(frameWidth, width - left));
+            var to = canvas.AsSpan((top + y) * width + left, from.Length);
+            // Fully transparent pixels keep what the canvas already holds.
+            for (var x = 0; x < from.Length; x++) if (from[x] >> 24 != 0) to[x] = from[x];
         }
     }
 
