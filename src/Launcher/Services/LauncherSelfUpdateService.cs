@@ -134,10 +134,15 @@ public sealed class LauncherSelfUpdateService(LauncherPaths paths)
             string target = Path.Combine(downloads, Path.GetFileName(job));
             if (Directory.Exists(target)) continue;
             long bytes = Directory.EnumerateFiles(job, "*", SearchOption.AllDirectories).Sum(file => new FileInfo(file).Length);
-            Directory.CreateDirectory(downloads);
-            // The backup sits beside the installation, so this is a rename on the same volume.
-            Directory.Move(job, target);
-            recovered += bytes;
+            // The backup sits beside the installation, so this is a rename on the same volume. A
+            // folder that can't be moved stays behind and that download starts over.
+            try
+            {
+                Directory.CreateDirectory(downloads);
+                Directory.Move(job, target);
+                recovered += bytes;
+            }
+            catch (Exception error) when (error is IOException or UnauthorizedAccessException) { }
         }
         return recovered;
     }
@@ -170,8 +175,10 @@ public sealed class LauncherSelfUpdateService(LauncherPaths paths)
     /// </summary>
     public void StorePreviousVersion()
     {
-        if (PreviousVersion() is { } previous)
-            new UpdateTransaction(Root, "Launcher", Root).PruneGameBackups(previous);
+        if (PreviousVersion() is not { } previous) return;
+        // A backup still in use is left for a later start.
+        try { new UpdateTransaction(Root, "Launcher", Root).PruneGameBackups(previous); }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException) { }
     }
 
     /// <summary>The backup named by the helper's last report, when that report is a successful update.</summary>
