@@ -1,12 +1,17 @@
+using System.IO.Pipes;
 using System.Net;
 using System.Net.Sockets;
 using Garvira.Desktop;
 using Garvira.Desktop.Shared;
+using Garvira.Launcher.Models;
 using Garvira.Launcher.Services;
 
 namespace Garvira.Tests.Play;
 
-/// <summary>The developer's launch: the build watchdog, the client build file and the local server probe.</summary>
+/// <summary>
+/// The developer's launch: the build watchdog, the client build file, the local server probe and
+/// the join through the host service. The server and its host are played by the test on loopback.
+/// </summary>
 public sealed class LocalLaunchTests : IDisposable
 {
     readonly string _root = Directory.CreateTempSubdirectory("garvira-play-").FullName;
@@ -73,5 +78,28 @@ public sealed class LocalLaunchTests : IDisposable
         Assert.NotNull(answered.ResponseMilliseconds);
         Assert.False(silent.Ready);
         Assert.Null(silent.Snapshot);
+    }
+
+    [Fact]
+    public async Task DeveloperJoinAsksTheHostServiceAndHandsTheTicketToTheGame()
+    {
+        using var accounts = new LauncherAccountService(new AuthenticationSettings { Mode = "LocalPreview" }, _root);
+        await accounts.SignInAsync("Steve", "password-1", "", false);
+        await using var host = new NamedPipeServerStream(ServerHostClient.PipeName("ServerHost", _root),
+            PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+        Task<string?> request = Task.Run(async () =>
+        {
+            await host.WaitForConnectionAsync();
+            string? line = await new StreamReader(host).ReadLineAsync();
+            var writer = new StreamWriter(host);
+            await writer.WriteLineAsync("""{"accepted":true,"message":"","ticket":"ticket-1"}""");
+            await writer.FlushAsync();
+            return line;
+        });
+
+        string path = await accounts.PrepareGameCredentialAsync(new DesktopProfileStore(_root), new ServerSnapshot("garvira-7", 1));
+
+        Assert.Equal("""{"command":"join","port":0,"localPreview":true,"accessToken":null,"nickname":"Steve"}""", await request);
+        Assert.Equal("ticket-1", File.ReadAllText(path));
     }
 }
