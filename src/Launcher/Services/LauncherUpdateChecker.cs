@@ -50,9 +50,21 @@ public sealed class LauncherUpdateChecker
 
     public async Task<LauncherUpdateResult> CheckAsync(CancellationToken token)
     {
-        // A failed check leaves nothing to install, so packages of an older manifest are never
-        // offered after it broke.
-        LauncherPackage = ServerPanelPackage = ClientPackage = CatalogClientPackage = null;
+        try
+        {
+            return await ReadManifestAsync(token);
+        }
+        catch
+        {
+            // A failed check leaves nothing to install, so packages of an older manifest are never
+            // offered after it broke. Until then they stay, as an install may start meanwhile.
+            LauncherPackage = ServerPanelPackage = ClientPackage = CatalogClientPackage = null;
+            throw;
+        }
+    }
+
+    private async Task<LauncherUpdateResult> ReadManifestAsync(CancellationToken token)
+    {
         byte[] content = _address is null ? await ReadFileAsync(token) : await DownloadAsync(_address, token);
         LauncherUpdateManifest manifest;
         try
