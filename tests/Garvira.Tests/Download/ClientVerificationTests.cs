@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using System.Security.Cryptography;
 using Garvira.Desktop.Shared;
 using Garvira.Launcher.Services;
@@ -45,5 +46,41 @@ public sealed class ClientVerificationTests
 
         Assert.False(report.Intact);
         Assert.False(report.ListReadable);
+    }
+
+    [Fact]
+    public void VerifyClientAcceptsTheSignedInstallAndRefusesAChangedFile()
+    {
+        using var release = new TestRelease();
+        VerifiedFileCache.Path ??= Path.Combine(Path.GetTempPath(), "garvira-tests-verified-files.json");
+        string game = Path.Combine(release.Root, "game");
+        var artifact = release.Install(game, new() { ["GARVIRA.exe"] = RandomNumberGenerator.GetBytes(4_000) });
+        var envelope = release.Sign(artifact);
+
+        Assert.Equal(4_000, ClientVerificationService.VerifyInstalledCore(envelope, game, null, default, release.PublicKey));
+        File.WriteAllBytes(Path.Combine(game, "GARVIRA.exe"), RandomNumberGenerator.GetBytes(4_000));
+        Assert.Throws<InvalidDataException>(() =>
+            ClientVerificationService.VerifyInstalledCore(envelope, game, null, default, release.PublicKey));
+    }
+
+    [Fact]
+    public async Task PackageCheckNamesTheInstalledFileThatDiffersFromTheArchive()
+    {
+        using var release = new TestRelease();
+        string client = Directory.CreateDirectory(Path.Combine(release.Root, "client", "data")).Parent!.FullName;
+        string package = Path.Combine(release.Root, "package.zip");
+        using (var archive = ZipFile.Open(package, ZipArchiveMode.Create))
+            foreach (var (name, text) in new[] { ("GARVIRA.exe", "exe"), ("data/world.pck", "world") })
+            {
+                using (var entry = new StreamWriter(archive.CreateEntry(name).Open())) entry.Write(text);
+                File.WriteAllText(Path.Combine(client, name), text);
+            }
+        var artifact = TestRelease.Game("00", File.ReadAllBytes(package));
+        await ClientPackageVerifier.VerifyDetailedAsync(package, client, null, default, artifact);
+
+        File.WriteAllText(Path.Combine(client, "data", "world.pck"), "WORLD");
+        var error = await Assert.ThrowsAsync<InvalidDataException>(() =>
+            ClientPackageVerifier.VerifyDetailedAsync(package, client, null, default, artifact));
+        Assert.Contains("data/world.pck", error.Message);
     }
 }
