@@ -8,10 +8,11 @@ public sealed partial class CurrentGameBuildDeadline
     const string ExportPrefix = "GARVIRA_EXPORT_PROGRESS ";
 
     /// <summary>
-    /// The preparation's "export" stage line opens the export window and any other stage closes
-    /// it, crediting the time spent exporting. Inside the window each export watch line
-    /// (ExportProgressWatch.Event) whose counters rise is an advance. A relayed line may carry a
-    /// prefix such as "[export][OUT] " before the export marker.
+    /// The export window opens with the first export watch line (ExportProgressWatch.Event): before
+    /// it, the preparation script's own initial-progress limit applies. A later stage line of the
+    /// preparation other than "export" closes the window and credits the time spent exporting; it
+    /// does not reopen. Inside the window each export line whose counters rise is an advance. A
+    /// relayed line may carry a prefix such as "[export][OUT] " before the export marker.
     /// </summary>
     public void Observe(string line, double elapsedSeconds)
     {
@@ -23,9 +24,7 @@ public sealed partial class CurrentGameBuildDeadline
                 if (line.StartsWith(StagePrefix, StringComparison.Ordinal))
                 {
                     using JsonDocument stage = JsonDocument.Parse(line[StagePrefix.Length..]);
-                    bool export = stage.RootElement.GetProperty("stage").GetString() == "export";
-                    if (export && !exporting) Open(elapsedSeconds);
-                    else if (!export && exporting)
+                    if (exporting && stage.RootElement.GetProperty("stage").GetString() != "export")
                     {
                         exportCredit += elapsedSeconds - exportStart;
                         exporting = false;
@@ -37,9 +36,12 @@ public sealed partial class CurrentGameBuildDeadline
                 using JsonDocument document = JsonDocument.Parse(line[(at + ExportPrefix.Length)..]);
                 JsonElement root = document.RootElement;
                 if (root.GetProperty("schemaVersion").GetInt32() != 1) return;
-                // Export lines without a stage line still prove that the export runs.
-                if (!exporting) Open(elapsedSeconds);
-                sawExport = true;
+                if (!sawExport)
+                {
+                    sawExport = exporting = true;
+                    exportStart = lastAdvance = elapsedSeconds;
+                }
+                if (!exporting) return;
                 // Non-short-circuiting | so every counter is recorded, not only the first that rose.
                 if (Rise(ref files, root, "packedFiles") | Rise(ref steps, root, "percentageSteps")
                     | Rise(ref bytes, root, "outputBytes") | Rise(ref tasks, root, "completedTasks")
@@ -49,14 +51,6 @@ public sealed partial class CurrentGameBuildDeadline
         }
         catch (Exception error) when (error is JsonException or InvalidOperationException
             or KeyNotFoundException or FormatException) { }
-    }
-
-    /// <summary>A new export window starts a new export run, so its counters start from zero.</summary>
-    void Open(double elapsedSeconds)
-    {
-        exporting = true;
-        exportStart = lastAdvance = elapsedSeconds;
-        files = steps = bytes = tasks = inputBytes = 0;
     }
 
     static bool Rise(ref long counter, JsonElement root, string name)

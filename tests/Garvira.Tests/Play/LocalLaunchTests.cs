@@ -29,12 +29,12 @@ public sealed class LocalLaunchTests : IDisposable
             watch.ObserveLength("GARVIRA.pck", second * 1000, second);
             deadline.Observe("[export][OUT] " + watch.Event(), second);
         }
-        // 50 s outside the export; the last advance was 4 s ago.
+        // The first export line opened the window at 58 s; the last advance was 4 s ago.
         Assert.False(deadline.Expired(150));
         // The same counters again are no advance: 11 s idle while exporting.
         deadline.Observe(watch.Event(), 154);
         Assert.True(deadline.Expired(157));
-        // The next stage closes the export window and credits its 110 s.
+        // The next stage closes the export window and credits its 102 s.
         deadline.Observe("GARVIRA_PROGRESS {\"schemaVersion\":1,\"stage\":\"publish\"}", 160);
         Assert.False(deadline.Expired(200));
         Assert.True(deadline.Expired(210));
