@@ -557,7 +557,6 @@ public partial class LauncherViewModel : ObservableObject
         IsBusy = true; TransferPercent = 0; Notice = "";
         UpdateProgress = "Подготовка установки " + name + " " + artifact.Version + "…";
         Logs.Append(UpdateProgress);
-        string? failure = null;
         try
         {
             PreparedUpdate? prepared = null;
@@ -625,31 +624,33 @@ public partial class LauncherViewModel : ObservableObject
                         _closing.Token);
             }
             TransferPercent = 100;
-            UpdateProgress = (artifact.Product == "Game" ? "Игра " : "Обновление ") + artifact.Version + " установлено.";
+            UpdateProgress = artifact.Product == "Game" ? "Игра " + artifact.Version + " установлена."
+                : "Обновление " + name + " " + artifact.Version + " установлено.";
             Logs.Append(UpdateProgress);
             ToastRequested?.Invoke("Установка завершена", UpdateProgress);
         }
-        catch (NotEnoughDiskSpaceException space) { failure = DiskSpaceText(space); }
+        catch (NotEnoughDiskSpaceException space) { Fail(DiskSpaceText(space)); }
         catch (OperationCanceledException) when (!_closing.IsCancellationRequested)
         {
-            failure = "Загрузка остановлена. Скачанное сохранено: нажмите «" + DownloadCaption + "», чтобы продолжить.";
+            Fail("Загрузка остановлена. Скачанное сохранено: нажмите «" + DownloadCaption + "», чтобы продолжить.");
         }
         catch (OperationCanceledException) { }
-        catch (Exception error) { failure = error.Message; }
+        catch (Exception error) { Fail(error.Message); }
         finally
         {
             _installingProduct = "";
             IsBusy = false;
         }
-        if (failure is not null)
-        {
-            TransferPercent = 0;
-            UpdateProgress = Notice = failure;
-            Logs.Append("Установка " + name + ": " + failure);
-            ToastRequested?.Invoke("Установка не завершена", failure);
-        }
         await RefreshAsync();
         NotifyInstallCommands();
+
+        void Fail(string message)
+        {
+            TransferPercent = 0;
+            UpdateProgress = Notice = message;
+            Logs.Append("Установка " + name + ": " + message);
+            ToastRequested?.Invoke("Установка не завершена", message);
+        }
     }
 
     internal static string DiskSpaceText(NotEnoughDiskSpaceException space)
