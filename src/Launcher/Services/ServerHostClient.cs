@@ -27,7 +27,8 @@ public sealed class ServerHostClient(string workspace)
     {
         await using var pipe = new NamedPipeClientStream(".", PipeName("ServerHost", workspace),
             PipeDirection.InOut, PipeOptions.Asynchronous);
-        await pipe.ConnectAsync(ConnectMilliseconds, token);
+        try { await pipe.ConnectAsync(ConnectMilliseconds, token); }
+        catch (TimeoutException) { throw new TimeoutException("Служба локального сервера не отвечает."); }
         return await ExchangeAsync<HostReply>(pipe, request, ReplyMilliseconds, token)
             ?? throw new IOException("Служба локального сервера не ответила.");
     }
