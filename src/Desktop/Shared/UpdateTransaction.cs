@@ -178,7 +178,13 @@ public sealed class UpdateTransaction
                 await using (var written = new FileStream(destination, FileMode.Open, FileAccess.Read, FileShare.Read, 1024 * 1024, true))
                     if (written.Length != file.Bytes || !Convert.ToHexString(await SHA256.HashDataAsync(written))
                         .Equals(file.Sha256, StringComparison.OrdinalIgnoreCase))
+                    {
+                        // Recorded in missing.json, so the launcher's next delta fetches this file
+                        // again instead of trusting the damaged copy.
+                        DesktopProfileStore.AtomicWrite(Path.Combine(deltaDirectory, "missing.json"), JsonSerializer.Serialize(
+                            GameReleaseDelta.ReadMissing(deltaDirectory).Append(file.Sha256).Distinct(StringComparer.OrdinalIgnoreCase)));
                         throw new InvalidDataException("Partial update file " + file.Path + " is damaged.");
+                    }
                 progress.Measure(done += file.Bytes, total);
             }
             await File.WriteAllBytesAsync(Path.Combine(staged, "garvira-files.json"), filesJson);

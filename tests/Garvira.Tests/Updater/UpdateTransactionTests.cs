@@ -108,6 +108,23 @@ public sealed class UpdateTransactionTests : IDisposable
     }
 
     [Fact]
+    public async Task DeltaRefusesADamagedInstalledFileAndRecordsItAsMissing()
+    {
+        Install(Current, new() { ["GARVIRA.exe"] = "exe"u8.ToArray(), ["data.pck"] = "data"u8.ToArray() });
+        File.WriteAllText(Path.Combine(Current, "data.pck"), "dat!");
+        string delta = Directory.CreateDirectory(Path.Combine(workspace, "delta")).FullName;
+        byte[] list = FileList(new() { ["GARVIRA.exe"] = "exe"u8.ToArray(), ["data.pck"] = "data"u8.ToArray() });
+        File.WriteAllBytes(Path.Combine(delta, "garvira-files.json"), list);
+        var artifact = Game(list);
+
+        await Assert.ThrowsAsync<InvalidDataException>(() => new UpdateTransaction(workspace, "Game")
+            .ApplyDeltaAsync(delta, artifact, _ => Task.FromResult(true), Sign(artifact), new InstallationProgress()));
+
+        Assert.Equal([Sha("data"u8.ToArray())], GameReleaseDelta.ReadMissing(delta));
+        Assert.Equal("dat!", File.ReadAllText(Path.Combine(Current, "data.pck")));
+    }
+
+    [Fact]
     public void InstalledReleaseIsHeldAndNoticesDamageAndLaterChanges()
     {
         var artifact = Install(Current, new() { ["GARVIRA.exe"] = "exe"u8.ToArray(), ["data.pck"] = "data"u8.ToArray() });
