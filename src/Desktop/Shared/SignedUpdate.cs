@@ -70,7 +70,8 @@ public static class SignedUpdate
     /// <summary>
     /// Downloads the package that the release-signed envelope names, relative to source, into a
     /// new folder under "Desktop Shared/updates/downloads", writes the envelope beside it and
-    /// verifies the package. A failed download leaves no folder behind.
+    /// verifies the package. A source on disk names its package beside it, which is copied. A
+    /// failed download leaves no folder behind.
     /// </summary>
     public static async Task<PreparedUpdate> PrepareAsync(string workspace, SignedArtifact signed, string source,
         IProgress<double>? progress, CancellationToken token)
@@ -84,9 +85,10 @@ public static class SignedUpdate
         try
         {
             DesktopProfileStore.AtomicWrite(envelope, JsonSerializer.Serialize(signed, DesktopProfileStore.JsonOptions));
-            using HttpResponseMessage response = await Http.GetAsync(packageUri, HttpCompletionOption.ResponseHeadersRead, token);
-            response.EnsureSuccessStatusCode();
-            await using (Stream input = await response.Content.ReadAsStreamAsync(token))
+            using HttpResponseMessage? response = packageUri.IsFile ? null
+                : await Http.GetAsync(packageUri, HttpCompletionOption.ResponseHeadersRead, token);
+            response?.EnsureSuccessStatusCode();
+            await using (Stream input = response is null ? File.OpenRead(packageUri.LocalPath) : await response.Content.ReadAsStreamAsync(token))
             await using (FileStream output = new(package, FileMode.CreateNew, FileAccess.Write, FileShare.None,
                              128 * 1024, FileOptions.Asynchronous))
             {
