@@ -596,6 +596,16 @@ public partial class LauncherViewModel : ObservableObject
                     }), _closing.Token);
                 UpdateProgress = "Установка " + name + " " + artifact.Version + "…";
                 string helper = Path.Combine(_paths.LauncherRoot, "Updater", "GARVIRA DesktopUpdater.exe");
+                // The launcher's folder is swapped whole, and a helper running from inside it would
+                // hold it; for the launcher a copy beside the download runs instead.
+                if (artifact.Product == "Launcher")
+                {
+                    string copy = Path.Combine(Path.GetDirectoryName(prepared.PackagePath)!, "helper");
+                    Directory.CreateDirectory(copy);
+                    foreach (string file in Directory.EnumerateFiles(Path.GetDirectoryName(helper)!))
+                        File.Copy(file, Path.Combine(copy, Path.GetFileName(file)));
+                    helper = Path.Combine(copy, Path.GetFileName(helper));
+                }
                 System.Diagnostics.ProcessStartInfo start = new(helper)
                 {
                     UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = Path.GetDirectoryName(helper),
