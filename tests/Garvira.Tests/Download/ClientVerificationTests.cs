@@ -5,13 +5,26 @@ using Garvira.Launcher.Services;
 
 namespace Garvira.Tests.Download;
 
-public sealed class ClientVerificationTests
+/// <summary>
+/// The installed checks keep their verified-files cache in the test's folder, not the user's; the
+/// cache path is process-wide, so the peer seeder's tests, which set it too, do not run alongside.
+/// </summary>
+[Collection(nameof(VerifiedFileCache))]
+public sealed class ClientVerificationTests : IDisposable
 {
-    [Fact]
-    public void CheckLocalFindsAnIntactInstallAndNamesChangedAndMissingFiles()
+    private readonly TestRelease release = new();
+
+    public ClientVerificationTests() => VerifiedFileCache.Path = Path.Combine(release.Root, "verified-game-files.json");
+
+    public void Dispose()
     {
-        using var release = new TestRelease();
-        VerifiedFileCache.Path ??= Path.Combine(Path.GetTempPath(), "garvira-tests-verified-files.json");
+        VerifiedFileCache.Path = null;
+        release.Dispose();
+    }
+
+    [Fact]
+    public void CheckLocalFindsAnIntactInstallNamesChangedAndMissingFilesAndTrustsNoOtherKey()
+    {
         string game = Path.Combine(release.Root, "game");
         release.Install(game, new()
         {
@@ -24,6 +37,8 @@ public sealed class ClientVerificationTests
         File.Delete(Path.Combine(game, "b.pck"));
         File.WriteAllText(Path.Combine(game, "extra.txt"), "x");
         var damaged = ClientVerificationService.CheckLocalCore(game, null, default, release.PublicKey);
+        using var other = new TestRelease();
+        var untrusted = ClientVerificationService.CheckLocalCore(game, null, default, other.PublicKey);
 
         Assert.True(intact.Intact);
         Assert.Equal(3, intact.FileCount);
@@ -32,27 +47,13 @@ public sealed class ClientVerificationTests
         Assert.Equal(["a.pck"], damaged.Changed);
         Assert.Equal(["b.pck"], damaged.Missing);
         Assert.Equal(["extra.txt"], damaged.Extra);
-    }
-
-    [Fact]
-    public void CheckLocalDoesNotTrustAListSignedByAnotherKey()
-    {
-        using var release = new TestRelease();
-        using var other = new TestRelease();
-        string game = Path.Combine(release.Root, "game");
-        release.Install(game, new() { ["GARVIRA.exe"] = RandomNumberGenerator.GetBytes(100) });
-
-        var report = ClientVerificationService.CheckLocalCore(game, null, default, other.PublicKey);
-
-        Assert.False(report.Intact);
-        Assert.False(report.ListReadable);
+        Assert.False(untrusted.Intact);
+        Assert.False(untrusted.ListReadable);
     }
 
     [Fact]
     public void VerifyClientAcceptsTheSignedInstallAndRefusesAChangedFile()
     {
-        using var release = new TestRelease();
-        VerifiedFileCache.Path ??= Path.Combine(Path.GetTempPath(), "garvira-tests-verified-files.json");
         string game = Path.Combine(release.Root, "game");
         var artifact = release.Install(game, new() { ["GARVIRA.exe"] = RandomNumberGenerator.GetBytes(4_000) });
         var envelope = release.Sign(artifact);
@@ -66,7 +67,6 @@ public sealed class ClientVerificationTests
     [Fact]
     public async Task PackageCheckNamesTheInstalledFileThatDiffersFromTheArchive()
     {
-        using var release = new TestRelease();
         string client = Directory.CreateDirectory(Path.Combine(release.Root, "client", "data")).Parent!.FullName;
         string package = Path.Combine(release.Root, "package.zip");
         using (var archive = ZipFile.Open(package, ZipArchiveMode.Create))

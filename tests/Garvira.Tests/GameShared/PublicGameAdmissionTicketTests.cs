@@ -8,21 +8,22 @@ namespace Garvira.Tests.GameShared;
 public sealed class PublicGameAdmissionTicketTests
 {
     private static readonly DateTimeOffset Now = DateTimeOffset.FromUnixTimeSeconds(1_900_000_000);
-    private static readonly string Build = new('B', 64);
+    internal static readonly string Build = new('B', 64);
     private static readonly ECDsa Key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
     private static readonly PublicGameVerifiedLaunchAccount Account = new(
         "https://garvira.example/|42", 3, Guid.NewGuid().ToString("N"),
         Now.ToUnixTimeSeconds(), Now.ToUnixTimeSeconds() + 15);
 
-    private static PublicGameClientTrustPolicy Policy(string build) => new(
+    internal static PublicGameClientTrustPolicy Policy(string build) => new(
         new PublicGameAdmissionScope(new string('a', 32), 7777, "garvira-online-characters-6-account-join",
             "play.example", new string('A', 64), 1, build),
         new Dictionary<string, string> { ["issuer-1"] = Convert.ToBase64String(Key.ExportSubjectPublicKeyInfo()) });
 
     // What the ticket service signs: the claims for the policy's scope, under the v2 signing prefix.
-    private static string Ticket(string name = "Player", Func<byte[], byte[]>? tamper = null)
+    internal static string Ticket(string? subject = null, long? issuedAt = null, Func<byte[], byte[]>? tamper = null)
     {
         var scope = Policy(Build).Scope;
+        long now = issuedAt ?? Now.ToUnixTimeSeconds();
         var payload = JsonSerializer.SerializeToUtf8Bytes(new PublicGameAdmissionClaims(
             PublicGameAdmissionTicket.PayloadSchema, PublicGameAdmissionTicket.ContractId,
             PublicGameAdmissionTicket.Purpose, PublicGameAdmissionTicket.Issuer,
@@ -30,8 +31,8 @@ public sealed class PublicGameAdmissionTicketTests
             scope.Instance, scope.Port, scope.Protocol, PublicGameAdmissionTicket.AdmissionVersion,
             scope.EndpointHost, PublicGameAdmissionTicket.Transport,
             PublicGameAdmissionTicket.TransportAuthentication, scope.TrustAnchorSha256,
-            scope.TrustConfigurationEpoch, scope.ClientBuildSha256, Account.Subject, name, "Server", 1,
-            Now.ToUnixTimeSeconds(), Now.ToUnixTimeSeconds() + 90, new string('C', 48)));
+            scope.TrustConfigurationEpoch, scope.ClientBuildSha256, subject ?? Account.Subject, "Player", "Server", 1,
+            now, now + 90, new string('C', 48)));
         var signature = Key.SignData([.. Encoding.ASCII.GetBytes(PublicGameAdmissionTicket.SigningPrefix), .. payload],
             HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence);
         return JsonSerializer.Serialize(new

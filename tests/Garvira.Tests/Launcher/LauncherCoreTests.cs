@@ -16,7 +16,12 @@ public sealed class LauncherCoreTests : IDisposable
 {
     readonly string _root = Directory.CreateTempSubdirectory("garvira-launcher-").FullName;
 
-    public void Dispose() => Directory.Delete(_root, true);
+    public void Dispose()
+    {
+        // Discover gives a folder without "Desktop Shared" its state folder under local application data.
+        Directory.Delete(LauncherUpdateLayout.StateRoot(_root), true);
+        Directory.Delete(_root, true);
+    }
 
     [Fact]
     public void DiscoverReadsTheSettingsFileIncludingAuthentication()

@@ -1,51 +1,27 @@
 using System.Net;
-using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using Garvira.Game.Shared.Network.PublicGameV2;
 using Garvira.Launcher.Services;
+using Garvira.Tests.GameShared;
 
 namespace Garvira.Tests.Play;
 
 /// <summary>
 /// The player's launch asks the ticket service through PublicGameTicketClient. The service is a
 /// handler the test supplies; the ticket is signed with a key the test makes and handed in through
-/// the trust policy.
+/// the trust policy (as in PublicGameAdmissionTicketTests).
 /// </summary>
 public sealed class PublicLaunchTests
 {
-    static readonly ECDsa Key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-    static readonly PublicGameClientTrustPolicy Policy = new(
-        new PublicGameAdmissionScope(new string('a', 32), 7777, "garvira-online-characters-6-account-join",
-            "play.example", new string('A', 64), 1, new string('B', 64)),
-        new Dictionary<string, string> { ["issuer-1"] = Convert.ToBase64String(Key.ExportSubjectPublicKeyInfo()) });
-
-    static string Ticket(string subject, long now)
-    {
-        var scope = Policy.Scope;
-        byte[] payload = JsonSerializer.SerializeToUtf8Bytes(new PublicGameAdmissionClaims(
-            PublicGameAdmissionTicket.PayloadSchema, PublicGameAdmissionTicket.ContractId,
-            PublicGameAdmissionTicket.Purpose, PublicGameAdmissionTicket.Issuer,
-            PublicGameAdmissionTicket.Audience, PublicGameAdmissionTicket.ServerId,
-            scope.Instance, scope.Port, scope.Protocol, PublicGameAdmissionTicket.AdmissionVersion,
-            scope.EndpointHost, PublicGameAdmissionTicket.Transport, PublicGameAdmissionTicket.TransportAuthentication,
-            scope.TrustAnchorSha256, scope.TrustConfigurationEpoch, scope.ClientBuildSha256,
-            subject, "Player", "Server", 1, now, now + 90, new string('C', 48)));
-        byte[] signature = Key.SignData([.. Encoding.ASCII.GetBytes(PublicGameAdmissionTicket.SigningPrefix), .. payload],
-            HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence);
-        return JsonSerializer.Serialize(new
-        {
-            Schema = 1, KeyId = "issuer-1",
-            Payload = Convert.ToBase64String(payload), Signature = Convert.ToBase64String(signature)
-        });
-    }
+    static readonly PublicGameClientTrustPolicy Policy = PublicGameAdmissionTicketTests.Policy(PublicGameAdmissionTicketTests.Build);
 
     [Fact]
     public async Task TicketClientReturnsATicketForTheVerifiedAccountOnly()
     {
         long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
         var account = new PublicGameVerifiedLaunchAccount("https://garvira.example/|42", 1, Guid.NewGuid().ToString("N"), now, now + 15);
-        string ticket = Ticket(account.Subject, now);
+        string ticket = PublicGameAdmissionTicketTests.Ticket(account.Subject, now);
         using var client = new PublicGameTicketClient(new HttpClient(new TicketService(ticket, now)));
 
         string issued = await client.RequestAsync("token-1", Policy, account, default);

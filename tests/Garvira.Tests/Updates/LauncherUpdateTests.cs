@@ -1,5 +1,4 @@
 using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
 using Garvira.Desktop.Shared;
 using Garvira.Launcher.Models;
@@ -25,13 +24,7 @@ public sealed class LauncherUpdateTests : IDisposable
     }
 
     /// <summary>Signed with a key the test makes, so only the pinned key refuses it.</summary>
-    static SignedArtifact Sign(UpdateArtifact artifact)
-    {
-        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        string payload = JsonSerializer.Serialize(artifact, DesktopProfileStore.JsonOptions);
-        return new(payload, Convert.ToBase64String(key.SignData(Encoding.UTF8.GetBytes(payload), HashAlgorithmName.SHA256,
-            DSASignatureFormat.Rfc3279DerSequence)));
-    }
+    static SignedArtifact Sign(UpdateArtifact artifact) => Updater.UpdateTransactionTests.Sign(artifact);
 
     async Task<(LauncherUpdateChecker, LauncherUpdateResult)> CheckAsync(object manifest)
     {
