@@ -138,6 +138,9 @@ public sealed class UpdateTransaction
                 entry.ExtractToFile(target);
                 progress?.Measure(done += entry.Length, total);
             }
+            // The launcher keeps its sign-in in user-state inside its folder; an update carries it
+            // over, as the launcher's update offer promises.
+            if (product == "Launcher") CopyTree(Path.Combine(installRoot, "user-state"), Path.Combine(staged, "user-state"));
             WriteRelease(staged, signed);
         }
         catch { DeleteTree(staged); throw; }
@@ -242,6 +245,17 @@ public sealed class UpdateTransaction
         File.Delete(JournalPath);
         progress?.Stage(7);
         return backup ?? "";
+    }
+
+    private static void CopyTree(string source, string target)
+    {
+        if (!Directory.Exists(source)) return;
+        foreach (string file in Directory.EnumerateFiles(source, "*", SearchOption.AllDirectories))
+        {
+            string copy = Path.Combine(target, Path.GetRelativePath(source, file));
+            Directory.CreateDirectory(Path.GetDirectoryName(copy)!);
+            File.Copy(file, copy, true);
+        }
     }
 
     /// <summary>Read-only files (kept so by the World map install) are made writable first.</summary>

@@ -77,6 +77,19 @@ public sealed class UpdateTransactionTests : IDisposable
     }
 
     [Fact]
+    public async Task LauncherUpdateKeepsTheSignInState()
+    {
+        string launcher = Path.Combine(workspace, "GARVIRA Launcher");
+        Directory.CreateDirectory(Path.Combine(launcher, "user-state"));
+        File.WriteAllText(Path.Combine(launcher, "user-state", "account.dpapi"), "session");
+        var (zip, artifact) = Package(workspace, new() { ["GARVIRA Launcher.exe"] = "new"u8.ToArray() });
+
+        await new UpdateTransaction(launcher, "Launcher", launcher).ApplyAsync(zip, artifact, _ => Task.FromResult(true));
+
+        Assert.Equal("session", File.ReadAllText(Path.Combine(launcher, "user-state", "account.dpapi")));
+    }
+
+    [Fact]
     public async Task ThrowingStartupCheckRollsBackToThePreviousFiles()
     {
         var transaction = InstalledOld();
