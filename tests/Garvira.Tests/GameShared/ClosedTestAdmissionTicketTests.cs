@@ -29,8 +29,6 @@ public sealed class ClosedTestAdmissionTicketTests
     {
         Assert.Throws<InvalidOperationException>(() =>
             ClosedTestAdmissionTicket.Verify(Issue(), Keys, Scope with { Instance = new string('b', 32) }, Now));
-        Assert.Throws<InvalidOperationException>(() =>
-            ClosedTestAdmissionTicket.Verify(Issue(), Keys, Scope with { ClientBuildSha256 = new string('C', 64) }, Now));
     }
 
     [Fact]

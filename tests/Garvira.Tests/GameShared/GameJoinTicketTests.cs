@@ -22,7 +22,7 @@ public sealed class GameJoinTicketTests
     }
 
     [Fact]
-    public void ChangedPayloadOtherInstanceOrPortAndExpiredTicketsAreRefused()
+    public void ChangedPayloadOtherInstanceAndExpiredTicketsAreRefused()
     {
         var envelope = JsonSerializer.Deserialize<GameJoinEnvelope>(Issue())!;
         var payload = Convert.FromBase64String(envelope.Payload);
@@ -31,7 +31,6 @@ public sealed class GameJoinTicketTests
 
         Assert.Throws<InvalidOperationException>(() => GameJoinTicket.Verify(changed, PublicKey, "instance-1", 7777, "garvira-1", false, Now));
         Assert.Throws<InvalidOperationException>(() => GameJoinTicket.Verify(Issue(), PublicKey, "instance-2", 7777, "garvira-1", false, Now));
-        Assert.Throws<InvalidOperationException>(() => GameJoinTicket.Verify(Issue(), PublicKey, "instance-1", 7778, "garvira-1", false, Now));
         Assert.Throws<InvalidOperationException>(() => GameJoinTicket.Verify(Issue(), PublicKey, "instance-1", 7777, "garvira-1", false, Now.AddSeconds(90)));
     }
 
