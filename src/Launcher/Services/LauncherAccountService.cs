@@ -966,6 +966,8 @@ public sealed partial class LauncherAccountService : IDisposable
                 throw new InvalidOperationException("A verified website account is required.");
             int generation = _sessionGeneration; string bearer = _token;
             using var session = CancellationTokenSource.CreateLinkedTokenSource(token, _clientSessionCancellation.Token);
+            // Taken before the source is disposed: the checks below still run after this method returns.
+            CancellationToken sessionToken = session.Token;
             // The launch id ties all later checks to this preparation. A newer launch or the
             // release callback makes older checks fail.
             launchId = Guid.NewGuid().ToString("N"); _activePublicLaunchId = launchId;
@@ -974,7 +976,7 @@ public sealed partial class LauncherAccountService : IDisposable
             {
                 // Both the caller's token and the session-linked token are checked, so sign-out
                 // cancels the launch.
-                token.ThrowIfCancellationRequested(); session.Token.ThrowIfCancellationRequested();
+                token.ThrowIfCancellationRequested(); sessionToken.ThrowIfCancellationRequested();
                 if (_clientDownloadsDisposed || generation != _sessionGeneration || bearer != _token
                     || _activePublicLaunchId != launchId || Current is not { BackendVerified: true } at || at.Id != selected.Id)
                     throw new InvalidOperationException("Public launch account changed.");

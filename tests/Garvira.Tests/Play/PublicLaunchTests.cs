@@ -32,6 +32,37 @@ public sealed class PublicLaunchTests
             client.RequestAsync("token-1", Policy, account with { Subject = "https://garvira.example/|43" }, default));
     }
 
+    [Fact]
+    public async Task PreparedAdmissionEncodesAfterPreparationAndIsRefusedAfterSignOut()
+    {
+        string root = Directory.CreateTempSubdirectory("garvira-launch-").FullName;
+        try
+        {
+            using var accounts = new LauncherAccountService(new() { Mode = "Server" }, root, new HttpClient(new AccountSite()));
+            long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+            using var client = new PublicGameTicketClient(new HttpClient(new TicketService(PublicGameAdmissionTicketTests.Ticket("https://garvira.example/|42", now), now)));
+            await accounts.SignInAsync("Player", "password-1", "", false);
+
+            using PreparedPublicGameAdmission grant = await accounts.PreparePublicGameAsync(client, Policy);
+            byte[] handoff = grant.EncodeForProtection();
+            await accounts.SignOutAsync();
+
+            Assert.NotEmpty(handoff);
+            Assert.Equal("Public launch account changed.", Assert.Throws<InvalidOperationException>(() => grant.EncodeForProtection()).Message);
+        }
+        finally { Directory.Delete(root, true); }
+    }
+
+    // The site answers sign-in, verify and sign-out for the account whose name the tickets carry.
+    sealed class AccountSite : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken token)
+            => Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK)
+            {
+                Content = new StringContent("""{"ok":true,"access_token":"token-1","user":{"id":42,"username":"Player"}}""", Encoding.UTF8, "application/json")
+            });
+    }
+
     sealed class TicketService(string ticket, long now) : HttpMessageHandler
     {
         protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken token)
