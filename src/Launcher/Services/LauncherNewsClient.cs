@@ -82,8 +82,11 @@ public sealed class LauncherNewsClient(HttpClient http)
                 && imageValue.ValueKind == JsonValueKind.String
                     ? LauncherNewsImage.SafeAddress(imageValue.GetString())?.AbsoluteUri
                     : null;
+            // An absent flag means an ordinary item.
+            var launcherRelease = item.TryGetProperty("isLauncherRelease", out var releaseValue)
+                && releaseValue.ValueKind == JsonValueKind.True;
             result.Add(new(title, Text("summary", 320), Text("dateText", 64),
-                SafeDestination(Text("url", 2048)), image));
+                SafeDestination(Text("url", 2048)), image, launcherRelease));
         }
         return result;
     }

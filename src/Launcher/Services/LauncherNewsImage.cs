@@ -4,7 +4,7 @@ using System.Windows.Media.Imaging;
 
 namespace Garvira.Launcher.Services;
 
-internal static class LauncherNewsImage
+internal static partial class LauncherNewsImage
 {
     private static readonly HttpClient Http = new(new HttpClientHandler
     {
@@ -18,20 +18,6 @@ internal static class LauncherNewsImage
     };
 
     private const int MaximumBytes = 8 * 1024 * 1024;
-
-    internal static Uri? SafeAddress(string? value)
-    {
-        if (string.IsNullOrWhiteSpace(value)) return null;
-        try
-        {
-            Uri result = LauncherNewsClient.SafeDestination(value.Trim());
-            return result.Fragment.Length == 0 ? result : null;
-        }
-        catch (InvalidDataException)
-        {
-            return null;
-        }
-    }
 
     internal static Task<BitmapSource> LoadAsync(string value, CancellationToken token)
     {

@@ -9,7 +9,7 @@ namespace Garvira.Tests.Launcher;
 
 /// <summary>
 /// Launcher jobs that run without WPF: reading the settings file, the site's download refusal
-/// reaching the account, and the install progress file the helper writes. Each test works in its
+/// reaching the account, the install progress file the helper writes, and the news list. Each test works in its
 /// own temporary folder; the site is a handler the test supplies.
 /// </summary>
 public sealed class LauncherCoreTests : IDisposable
@@ -91,8 +91,17 @@ public sealed class LauncherCoreTests : IDisposable
         Assert.Null(InstallProgressReport.Read(path));
     }
 
+    [Fact]
+    public async Task NewsOpensInTheLauncherOnlyForAnItemFlaggedAsALauncherRelease()
+    {
+        IReadOnlyList<LauncherNews> news = await new LauncherNewsClient(new HttpClient(new Site())).ReadAsync(default);
+
+        Assert.Equal([true, false], news.Select(item => item.IsLauncherRelease));
+        Assert.Equal("https://game.example/news/2", news[1].Url.AbsoluteUri);
+    }
+
     /// <summary>
-    /// The GARVIRA site: signs Alice in and refuses her downloads.
+    /// The GARVIRA site: signs Alice in, refuses her downloads and lists two news items.
     /// </summary>
     sealed class Site : HttpMessageHandler
     {
@@ -102,6 +111,8 @@ public sealed class LauncherCoreTests : IDisposable
             {
                 "/api/auth/launcher" => """{"access_token":"token-1","user":{"id":42,"username":"Alice"}}""",
                 SiteClientDownloadClient.RightsPath => """{"schemaVersion":1,"downloadAllowed":false,"publicationAvailable":true,"joinAllowed":true,"banned":false}""",
+                "/api/launcher/discord-news" => """[{"title":"Лаунчер 1.0.1","summary":"Что нового","dateText":"15 декабря","url":"/news/1","isLauncherRelease":true},"""
+                    + """{"title":"Сервер","summary":"Работы","dateText":"14 декабря","url":"/news/2"}]""",
                 _ => "",
             };
             var response = new HttpResponseMessage(reply.Length == 0 ? HttpStatusCode.NotFound : HttpStatusCode.OK)

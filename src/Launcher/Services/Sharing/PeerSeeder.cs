@@ -218,6 +218,8 @@ public sealed class PeerSeeder : IAsyncDisposable
                 files.TryAdd(
                     item.Sha256,
                     (Path.Combine(gameRoot, item.Path.Replace('/', Path.DirectorySeparatorChar)), item.Bytes));
+            // Отдаём по кэшу прошлых проверок, даже если игру ещё не проверяли после запуска.
+            VerifiedFileCache.Path ??= VerifiedFileCache.UserPath;
             return true;
         }
         catch (Exception exc) when (exc is IOException or UnauthorizedAccessException or JsonException
