@@ -19,6 +19,17 @@ public sealed class ExportProgressWatch
     /// </summary>
     public bool ObserveLength(string path,long length,double elapsedSeconds){if(length<=0)return false;lock(gate){lengths.TryGetValue(path,out var old);if(length<=old)return false;lengths[path]=length;outputBytes+=length-old;advances++;lastAdvance=elapsedSeconds;return true;}}
     /// <summary>
+    /// One exporter output line, colour codes stripped. A task's percent counts as a step when it
+    /// rises above its highest so far, a savepack detail names a packed file, a DONE line completes
+    /// its task, and an InputPrefix line carries the input bytes read so far as a decimal number.
+    /// Each rise is an advance, as in ObserveLength.
+    /// </summary>
+    public bool ObserveLine(string line,double elapsedSeconds){line=Color.Replace(line,"").TrimEnd();var rose=false;lock(gate){
+        if(line.StartsWith(InputPrefix,StringComparison.Ordinal)){if(long.TryParse(line.AsSpan(InputPrefix.Length),System.Globalization.NumberStyles.None,System.Globalization.CultureInfo.InvariantCulture,out var read)&&read>inputBytes){inputBytes=read;rose=true;}}
+        else if(Progress.Match(line) is {Success:true} progress){var task=progress.Groups["task"].Value;var percent=int.Parse(progress.Groups["percent"].Value,System.Globalization.CultureInfo.InvariantCulture);percentages.TryGetValue(task,out var old);if(percent>old){percentages[task]=percent;percentageSteps++;rose=true;}if(task=="savepack"&&progress.Groups["detail"].Value.Trim() is {Length:>0} packed&&files.Add(packed))rose=true;}
+        else if(Done.Match(line) is {Success:true} finished)rose=done.Add(finished.Groups["task"].Value);
+        if(rose){advances++;lastAdvance=elapsedSeconds;}return rose;}}
+    /// <summary>
     /// Opened with ReadWrite and Delete sharing so it does not block the exporter while it writes.
     /// Read errors are skipped and tried again on the next poll.
     /// </summary>

@@ -8,6 +8,26 @@ public sealed class InstallProgressWatch
     long sequence, bytes, files;
     int stage;
     double lastAdvance;
+    sealed record Line(string? Run, long Sequence, int Stage, long ProcessedBytes, long CompletedFiles);
+    /// <summary>
+    /// Takes one output line of the update helper. Only Prefix lines count. The first line of a
+    /// run and every rise in stage, bytes or files is an advance.
+    /// </summary>
+    public bool Observe(string line, double elapsedSeconds)
+    {
+        if (!line.StartsWith(Prefix, StringComparison.Ordinal)) return false;
+        Line? state;
+        try { state = JsonSerializer.Deserialize<Line>(line.AsSpan(Prefix.Length), JsonSerializerOptions.Web); }
+        catch (JsonException) { return false; }
+        if (state?.Run == null) return false;
+        lock (gate)
+        {
+        bool advanced = state.Run != run || state.Stage > stage || state.ProcessedBytes > bytes || state.CompletedFiles > files;
+        (run, sequence, stage, bytes, files) = (state.Run, state.Sequence, state.Stage, state.ProcessedBytes, state.CompletedFiles);
+        if (advanced) lastAdvance = elapsedSeconds;
+        return advanced;
+        }
+    }
     public string? Failure(double elapsedSeconds, int initialSeconds, int idleSeconds, int emergencySeconds)
     {
         lock (gate)
