@@ -55,6 +55,11 @@ public static class GameReleaseDelta
         catch (JsonException) { return []; }
     }
 
+    /// <summary>Adds hashes to missing.json, so the next delta fetches them even if the install has them.</summary>
+    public static void RecordMissing(string directory, IEnumerable<string> hashes)
+        => DesktopProfileStore.AtomicWrite(Path.Combine(directory, "missing.json"), JsonSerializer.Serialize(
+            ReadMissing(directory).Concat(hashes).Distinct(StringComparer.OrdinalIgnoreCase)));
+
     /// <summary>Target files whose content no installed file has, whatever its path.</summary>
     public static IEnumerable<GameReleaseFile> Needed(GameReleaseFiles target, GameReleaseFiles installed)
     {

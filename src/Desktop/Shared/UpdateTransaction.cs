@@ -103,12 +103,15 @@ public sealed class UpdateTransaction
         File.Delete(JournalPath);
     }
 
-    /// <summary>Deletes this folder's backups except keep (the one the last report names).</summary>
+    /// <summary>
+    /// Deletes this folder's backups except keep (the one the last report names); null or "" (a
+    /// first install) keeps none.
+    /// </summary>
     public void PruneGameBackups(string? keep)
     {
         string prefix = ServicePath(installRoot, product, "backup-");
         foreach (string backup in Directory.EnumerateDirectories(Path.GetDirectoryName(prefix)!, Path.GetFileName(prefix) + "*"))
-            if (keep is null || !Path.GetFullPath(backup).Equals(Path.GetFullPath(keep), StringComparison.OrdinalIgnoreCase))
+            if (string.IsNullOrEmpty(keep) || !Path.GetFullPath(backup).Equals(Path.GetFullPath(keep), StringComparison.OrdinalIgnoreCase))
                 DeleteTree(backup);
     }
 
@@ -184,8 +187,7 @@ public sealed class UpdateTransaction
                     {
                         // Recorded in missing.json, so the launcher's next delta fetches this file
                         // again instead of trusting the damaged copy.
-                        DesktopProfileStore.AtomicWrite(Path.Combine(deltaDirectory, "missing.json"), JsonSerializer.Serialize(
-                            GameReleaseDelta.ReadMissing(deltaDirectory).Append(file.Sha256).Distinct(StringComparer.OrdinalIgnoreCase)));
+                        GameReleaseDelta.RecordMissing(deltaDirectory, [file.Sha256]);
                         throw new InvalidDataException("Partial update file " + file.Path + " is damaged.");
                     }
                 progress.Measure(done += file.Bytes, total);

@@ -144,6 +144,22 @@ public static class ClientVerificationService
         return new(false, true, manifest.Files.Length, missing, changed, extra);
     }
 
+    /// <summary>
+    /// Records the listed hashes of the files a check found changed in missing.json of target's
+    /// delta folder. The delta reuses installed files by size, so a damaged file of the listed size
+    /// is fetched in the repair only through this record.
+    /// </summary>
+    public static void RecordChanged(string workspace, SignedArtifact target, string clientRoot, IReadOnlyList<string> changed)
+        => RecordChangedCore(workspace, target, clientRoot, changed, PublicKey);
+
+    internal static void RecordChangedCore(string workspace, SignedArtifact target, string clientRoot,
+        IReadOnlyList<string> changed, string publicKey)
+    {
+        if (changed.Count == 0 || GameReleaseDelta.ReadInstalledOrNothing(clientRoot, publicKey) is not { } installed) return;
+        GameReleaseDelta.RecordMissing(SiteClientDownloadClient.DeltaDirectory(workspace, SignedUpdate.Verify(target, publicKey)),
+            installed.Files.Where(file => changed.Contains(file.Path, StringComparer.OrdinalIgnoreCase)).Select(file => file.Sha256));
+    }
+
     public static Task VerifyInstalledAsync(SignedArtifact envelope, string clientRoot,
         IProgress<VerificationStatus>? progress, CancellationToken token) =>
         Task.Run(() => VerifyInstalledCore(envelope, clientRoot, progress, token, PublicKey),

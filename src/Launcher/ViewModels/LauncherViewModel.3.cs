@@ -557,6 +557,9 @@ public partial class LauncherViewModel : ObservableObject
         IsBusy = true; TransferPercent = 0; Notice = "";
         UpdateProgress = "Подготовка установки " + name + " " + artifact.Version + "…";
         Logs.Append(UpdateProgress);
+        // Only a delta keeps what it downloaded (its blobs and parts); a stopped full download is
+        // deleted.
+        bool kept = false;
         try
         {
             PreparedUpdate? prepared = null;
@@ -569,11 +572,12 @@ public partial class LauncherViewModel : ObservableObject
                 });
                 if (!full && HasClientFiles)
                 {
+                    kept = true;
                     DeltaPreparation delta = await PrepareDeltaAsync(workspace, package, artifact, transfer);
                     // A full download has been offered instead.
                     if (delta is null) return;
                     if (delta.Outcome == DeltaOutcome.Prepared) prepared = delta.Update;
-                    else Logs.Append("Частичное обновление не подходит (" + delta.Outcome + "): скачивается вся игра.");
+                    else { kept = false; Logs.Append("Частичное обновление не подходит (" + delta.Outcome + "): скачивается вся игра."); }
                 }
                 prepared ??= await DownloadFullClientAsync(workspace, package, artifact, transfer);
                 UpdateProgress = "Установка игры " + artifact.Version + "…";
@@ -642,7 +646,8 @@ public partial class LauncherViewModel : ObservableObject
         catch (NotEnoughDiskSpaceException space) { Fail(DiskSpaceText(space)); }
         catch (OperationCanceledException) when (!_closing.IsCancellationRequested)
         {
-            Fail("Загрузка остановлена. Скачанное сохранено: нажмите «" + DownloadCaption + "», чтобы продолжить.");
+            Fail(kept ? "Загрузка остановлена. Скачанное сохранено: нажмите «" + DownloadCaption + "», чтобы продолжить."
+                : "Загрузка остановлена. Скачанное не сохранено: нажмите «" + DownloadCaption + "», чтобы начать заново.");
         }
         catch (OperationCanceledException) { }
         catch (Exception error) { Fail(error.Message); }

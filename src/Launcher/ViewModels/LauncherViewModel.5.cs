@@ -528,6 +528,11 @@ public partial class LauncherViewModel : ObservableObject
                 _paths.ClientRoot, progress, cancellation.Token);
             ShowGameFilesReport(report);
             damaged = !report.Intact;
+            // The repair's delta reuses installed files by size, so the changed ones are recorded
+            // for it to fetch.
+            if (CatalogClientPackage is { } target)
+                ClientVerificationService.RecordChanged(SiteClientDownloadClient.DownloadsWorkspace(_paths.Profiles.WorkspaceRoot,
+                    _paths.ClientRoot), target, _paths.ClientRoot, report.Changed);
             TransferPercent = report.Intact ? 100 : 0;
             UpdateProgress = ""; Logs.Append("Проверка файлов: " + GameFilesCaption);
         }

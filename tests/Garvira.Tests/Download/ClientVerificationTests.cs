@@ -52,6 +52,20 @@ public sealed class ClientVerificationTests : IDisposable
     }
 
     [Fact]
+    public void AFileTheCheckFindsChangedIsRecordedForTheRepairsDelta()
+    {
+        string game = Path.Combine(release.Root, "game"), workspace = Path.Combine(release.Root, "workspace");
+        byte[] pack = RandomNumberGenerator.GetBytes(3_000);
+        var artifact = release.Install(game, new() { ["GARVIRA.exe"] = RandomNumberGenerator.GetBytes(2_000), ["a.pck"] = pack });
+        File.WriteAllBytes(Path.Combine(game, "a.pck"), RandomNumberGenerator.GetBytes(3_000));
+
+        var report = ClientVerificationService.CheckLocalCore(game, null, default, release.PublicKey);
+        ClientVerificationService.RecordChangedCore(workspace, release.Sign(artifact), game, report.Changed, release.PublicKey);
+
+        Assert.Equal([TestRelease.Sha(pack)], GameReleaseDelta.ReadMissing(SiteClientDownloadClient.DeltaDirectory(workspace, artifact)));
+    }
+
+    [Fact]
     public void VerifyClientAcceptsTheSignedInstallAndRefusesAChangedFile()
     {
         string game = Path.Combine(release.Root, "game");

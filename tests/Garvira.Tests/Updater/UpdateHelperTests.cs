@@ -80,6 +80,29 @@ public sealed class UpdateHelperTests : IDisposable
     }
 
     [Fact]
+    public async Task AFirstInstallKeepsNoBackupSoAnOlderOneIsDeletedAlsoByRecovery()
+    {
+        Directory.CreateDirectory(Launcher);
+        var transaction = new UpdateTransaction(Launcher, "Game", Game);
+        string older = UpdateTransaction.ServicePath(Game, "Game", "backup-older");
+        var (zip, artifact) = UpdateTransactionTests.Package(root, new() { ["GARVIRA.exe"] = "new"u8.ToArray() });
+        Directory.CreateDirectory(older);
+
+        // As the helper's install does: the returned backup is reported, then the others are pruned.
+        string backup = await transaction.ApplyAsync(zip, artifact, _ => Task.FromResult(true));
+        transaction.PruneGameBackups(backup);
+        Assert.False(Directory.Exists(older));
+        Assert.Equal(0, Run("--player-root", Launcher, "--game-root", Game, "--recover-only").Exit);
+        File.WriteAllText(Directory.GetFiles(root, "last-install.json", SearchOption.AllDirectories).Single(),
+            JsonSerializer.Serialize(new { success = true, error = "", recovery = false, backup }));
+        Directory.CreateDirectory(older);
+
+        Assert.Equal(0, Run("--player-root", Launcher, "--game-root", Game, "--recover-only").Exit);
+        Assert.False(Directory.Exists(older));
+        Assert.True(Report("last-install.json").GetProperty("success").GetBoolean());
+    }
+
+    [Fact]
     public void PlayerInstallIsRefusedAtThePinnedKeyAndAnOversizedManifestBeforeReading()
     {
         Directory.CreateDirectory(Game);
