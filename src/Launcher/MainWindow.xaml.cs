@@ -126,9 +126,9 @@ public partial class MainWindow : Window
         StartupTrace.Mark("loaded");
         Model.RefreshNewsAsync();
         await Model.InitializeAsync();
+        StartupTrace.Write(Model.LogsDirectory, Model.LauncherVersion);
         if (Model.AutomaticLocalClientUpdatesEnabled)
-            StartupTrace.Write(Model.LogsDirectory, Model.LauncherVersion);
-        Model.StartLocalClientUpdates();
+            Model.StartLocalClientUpdates();
         // Timers start only after initialization finishes.
         _refresh.Start(); _updates.Start(); _logs.Start();
         if (Model.NeedsGameDirectory) GameDirectoryInput.Focus();

@@ -22,7 +22,7 @@ public static class VerifiedFileCache {
     public static bool Known(Identity id, string sha256) {
         lock (Gate) {
             var c = Load();
-            if (c == null || !c.TryGetValue((id.Volume, id.Index), out var e) || e.S != id.Size || e.W != id.WriteTicks || !e.H.Equals(sha256, StringComparison.OrdinalIgnoreCase)) return false;
+            if (c == null || !c.TryGetValue((id.Volume, id.Index), out var e) || e.S != id.Size || e.W != id.WriteTicks || e.C != id.ChangeTicks || !e.H.Equals(sha256, StringComparison.OrdinalIgnoreCase)) return false;
             // The refreshed day stays in memory until the next Remember saves.
             if (e.T != Today) c[(id.Volume, id.Index)] = e with { T = Today };
             return true;

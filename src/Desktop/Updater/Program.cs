@@ -103,7 +103,7 @@ internal class Program
                 await File.WriteAllTextAsync(Path.Combine(evidence,"stdout.log"),await stdout);
                 await File.WriteAllTextAsync(Path.Combine(evidence,"stderr.log"),await stderr);
                 DesktopProfileStore.AtomicWrite(Path.Combine(evidence,"result.json"),
-                    JsonSerializer.Serialize(new{exitCode=p.ExitCode,timedOut,startupDeadlineSeconds=observedStartup?null:(int?)startupDeadline.TotalSeconds,startupMaximumSeconds=observedStartup?(int?)180:null,diskProgress=!observedStartup,startupIo=activity,remoteBootstrapForbidden=true,executable=exe,at=DateTimeOffset.UtcNow}));
+                    JsonSerializer.Serialize(new{exitCode=p.ExitCode,timedOut,startupDeadlineSeconds=observedStartup?null:(int?)startupDeadline.TotalSeconds,startupMaximumSeconds=observedStartup?(int?)180:null,diskProgress=observedStartup,startupIo=activity,remoteBootstrapForbidden=true,executable=exe,at=DateTimeOffset.UtcNow}));
                 // Evidence is written before this check, so a failed smoke run still leaves its
                 // logs behind.
                 if(timedOut||p.ExitCode!=0) throw new IOException("Installed startup check failed; evidence: "+evidence);

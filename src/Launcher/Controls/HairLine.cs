@@ -200,6 +200,9 @@ public static class HoverGlow
             if (!GetIsOn(element) && ReferenceEquals(element.Effect, glow))
                 element.Effect = null;
         };
-        glow.BeginAnimation(DropShadowEffect.OpacityProperty, fade);
+        // A delayed fade is composed after the running flash instead of replacing it.
+        glow.BeginAnimation(DropShadowEffect.OpacityProperty, fade,
+            delay > TimeSpan.Zero ? System.Windows.Media.Animation.HandoffBehavior.Compose
+                : System.Windows.Media.Animation.HandoffBehavior.SnapshotAndReplace);
     }
 }

@@ -16,7 +16,7 @@ namespace Garvira.Launcher.Controls;
 public sealed class NewsImage : Border
 {
     public static readonly DependencyProperty SourceUriProperty = DependencyProperty.Register(nameof(SourceUri), typeof(string),
-        typeof(NewsImage), new FrameworkPropertyMetadata(null, (owner, _) => _ = ((NewsImage)owner).RefreshAsync()));
+        typeof(NewsImage), new FrameworkPropertyMetadata(null, (owner, args) => { _ = ((NewsImage)owner).RefreshAsync(); }));
 
     private readonly Image _image = new() { Stretch = Stretch.UniformToFill, Source = Placeholder };
     private CancellationTokenSource? _loading;

@@ -137,8 +137,8 @@ public static partial class SupportReport
     }
     public static string Scrub(string text)
     {
-        // Secrets go first. The key and separator are kept and values of six or more characters
-        // are hidden, while shorter values stay.
+        // Secrets go first. The key and separator, with a Bearer scheme word after it, are kept
+        // and values of six or more characters are hidden, while shorter values stay.
         text = Secret().Replace(text, match => match.Groups[1].Value + match.Groups[2].Value + "[скрыто]");
         text = Email().Replace(text, "[почта скрыта]");
         // The profile path is replaced before the bare user name, so the whole path becomes one
@@ -151,7 +151,7 @@ public static partial class SupportReport
             text = Regex.Replace(text, @"\b" + Regex.Escape(Environment.UserName) + @"\b", "%USERNAME%", RegexOptions.IgnoreCase);
         return text;
     }
-    [GeneratedRegex("(?i)(access_token|refresh_token|token|bearer|password|пароль|secret|authorization)([\"'\\s:=]+)([^\\s\"',;}]{6,})")]
+    [GeneratedRegex("(?i)(access_token|refresh_token|token|bearer|password|пароль|secret|authorization)([\"'\\s:=]+(?:bearer\\s+)?)([^\\s\"',;}]{6,})")]
     private static partial Regex Secret(); [GeneratedRegex(@"[A-Za-z0-9._%+\-]+@[A-Za-z0-9.\-]+\.[A-Za-z]{2,}")]
     private static partial Regex Email();
     private static void Text(ZipArchive zip, string name, string content)

@@ -80,7 +80,7 @@ public partial class LauncherViewModel : ObservableObject
         _installPercent = null;
         // Any earlier watcher is cancelled, so only one loop writes install progress. Linking to
         // _closing stops it when the launcher closes.
-        _installWatch?.Cancel(); _installWatch = null;
+        _installWatch?.Cancel(); _installWatch?.Dispose(); _installWatch = null;
         if (value)
         {
             _installWatch = CancellationTokenSource.CreateLinkedTokenSource(_closing.Token);

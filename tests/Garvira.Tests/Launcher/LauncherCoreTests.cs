@@ -9,7 +9,7 @@ namespace Garvira.Tests.Launcher;
 
 /// <summary>
 /// Launcher jobs that run without WPF: reading the settings file, the site's download refusal
-/// reaching the account, the install progress file the helper writes, and the news list. Each test works in its
+/// reaching the account, the install progress file the helper writes, the news list and the support report. Each test works in its
 /// own temporary folder; the site is a handler the test supplies.
 /// </summary>
 public sealed class LauncherCoreTests : IDisposable
@@ -98,6 +98,20 @@ public sealed class LauncherCoreTests : IDisposable
 
         Assert.Equal([true, false], news.Select(item => item.IsLauncherRelease));
         Assert.Equal("https://game.example/news/2", news[1].Url.AbsoluteUri);
+    }
+
+    [Fact]
+    public void SupportReportHidesTheBearerTokenOfALoggedAuthorizationHeader()
+    {
+        string logs = Directory.CreateDirectory(Path.Combine(_root, "logs")).FullName;
+        File.WriteAllText(Path.Combine(logs, "launcher.log"), "GET /api/presence Authorization: Bearer abcdef123456\n");
+
+        string zip = SupportReport.Create(new SupportReportInput("Сводка", logs, Path.Combine(_root, "game"),
+            Path.Combine(_root, "downloads"), _root));
+
+        using var archive = System.IO.Compression.ZipFile.OpenRead(zip);
+        using var log = new StreamReader(archive.GetEntry("журналы/launcher.log")!.Open());
+        Assert.Equal("GET /api/presence Authorization: Bearer [скрыто]", log.ReadToEnd().Trim());
     }
 
     /// <summary>

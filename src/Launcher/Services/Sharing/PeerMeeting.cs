@@ -73,7 +73,8 @@ public class PeerMeeting
         using HttpResponseMessage response = await probe.SendAsync(request, token);
         // Endpoint accepts only ports 1024 to 65535 and an IPv4 or IPv6 literal; anything else
         // yields null and the throw below.
-        IPEndPoint mapping = PeerMeeting.Endpoint(JsonDocument.Parse(await response.Content.ReadAsByteArrayAsync(token)).RootElement);
+        using JsonDocument reply = JsonDocument.Parse(await response.Content.ReadAsByteArrayAsync(token));
+        IPEndPoint mapping = PeerMeeting.Endpoint(reply.RootElement);
         if (mapping is null) { throw new InvalidOperationException("whoami returned no valid endpoint"); } // LESSONS §4a.8
         return mapping;
     }
