@@ -39,12 +39,12 @@ public static class AvatarAnimation
             var scale = Math.Min(1.0, (double)MaxSide / cropSide);
             var canvas = new uint[width * height];
             var square = new uint[cropSide * cropSide];
-            var row = Array.Empty<uint>();
+            var framePixels = Array.Empty<uint>();
             var animation = new ObjectAnimationUsingKeyFrames { RepeatBehavior = RepeatBehavior.Forever };
             var at = TimeSpan.Zero;
             foreach (var source in frames)
             {
-                LivingPicture.Composite(source, canvas, width, height, ref row);
+                LivingPicture.Composite(source, canvas, width, height, ref framePixels);
                 for (var line = 0; line < cropSide; line++)
                     canvas.AsSpan((cropTop + line) * width + cropLeft, cropSide).CopyTo(square.AsSpan(line * cropSide));
                 BitmapSource frame = BitmapSource.Create(cropSide, cropSide, 96, 96, PixelFormats.Bgra32, null, square, cropSide * 4);

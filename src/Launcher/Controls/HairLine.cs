@@ -85,12 +85,12 @@ public sealed class HairLine : FrameworkElement
 
         // Through the root, then to device pixels, so every transform on the
         // way is included.
-        var m = TransformToAncestor(root);
-        double top = target.TransformToDevice.Transform(m.Transform(new Point(0, 0))).Y;
+        var toRoot = TransformToAncestor(root);
+        double top = target.TransformToDevice.Transform(toRoot.Transform(new Point(0, 0))).Y;
         // One vertical unit measured in device pixels, so DPI and any scale on the way are
         // included; at 150% it is 1.5. A flip or collapse gives 0 or less, and then there is no
         // placement.
-        double scale = target.TransformToDevice.Transform(m.Transform(new Point(0, 1))).Y - top;
+        double scale = target.TransformToDevice.Transform(toRoot.Transform(new Point(0, 1))).Y - top;
         return scale > 0 ? (scale, top) : null;
     }
 

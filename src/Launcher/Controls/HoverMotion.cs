@@ -74,53 +74,53 @@ namespace Garvira.Launcher.Controls
 		{
 			if (!SystemParameters.ClientAreaAnimation) return;
 			if (FindIcon(button) is not (Image icon, string kind)) return;
-			if (Transforms(icon) is not Parts p) return;
+			if (Transforms(icon) is not Parts parts) return;
 
 			switch (kind)
 			{
 				case "hdr_gear": case "icon_refresh": case "icon_retry":
-					Run(p.Rotate, RotateTransform.AngleProperty, new DoubleAnimation(0, 360, Long)
+					Run(parts.Rotate, RotateTransform.AngleProperty, new DoubleAnimation(0, 360, Long)
 					{
 						EasingFunction = new CubicEase { EasingMode = EasingMode.EaseInOut }
 					});
 					break;
 				case "hdr_close":
 					// One quarter turn with back-ease: it arrives, carries past, comes back.
-					Run(p.Rotate, RotateTransform.AngleProperty, new DoubleAnimation(0, 90, Short)
+					Run(parts.Rotate, RotateTransform.AngleProperty, new DoubleAnimation(0, 90, Short)
 					{
 						EasingFunction = new BackEase { Amplitude = 0.35 }
 					});
 					break;
 				case "icon_gamepad": case "hdr_sound": case "hdr_sound_off":
 					// Decays to zero and rests level.
-					Run(p.Rotate, RotateTransform.AngleProperty, Keys(Long,
+					Run(parts.Rotate, RotateTransform.AngleProperty, Keys(Long,
 						0, -12, 10, -6, 3, 0));
 					break;
 				case "hdr_globe":
 					// scaleX through zero to mirrored and back to full.
-					Run(p.Scale, ScaleTransform.ScaleXProperty, Keys(Long, 1, 0, -1, 0, 1));
+					Run(parts.Scale, ScaleTransform.ScaleXProperty, Keys(Long, 1, 0, -1, 0, 1));
 					break;
 				case "hdr_discord":
-					Run(p.Move, TranslateTransform.YProperty, Keys(Long, 0, -5, 0, -2, 0));
+					Run(parts.Move, TranslateTransform.YProperty, Keys(Long, 0, -5, 0, -2, 0));
 					break;
 				case "hdr_minimize":
-					Run(p.Move, TranslateTransform.YProperty, Keys(Short, 0, 4, 0));
+					Run(parts.Move, TranslateTransform.YProperty, Keys(Short, 0, 4, 0));
 					break;
 				case "icon_play": case "icon_play_solid": case "icon_chevron_right":
-					Run(p.Move, TranslateTransform.XProperty, Keys(Short, 0, 5, 0));
+					Run(parts.Move, TranslateTransform.XProperty, Keys(Short, 0, 5, 0));
 					break;
 				case "icon_download":
-					Run(p.Move, TranslateTransform.YProperty, Keys(Short, 0, 4, 0));
+					Run(parts.Move, TranslateTransform.YProperty, Keys(Short, 0, 4, 0));
 					break;
 				case "icon_share":
-					Run(p.Rotate, RotateTransform.AngleProperty, Keys(Long,
+					Run(parts.Rotate, RotateTransform.AngleProperty, Keys(Long,
 						0, 14, -8, 4, 0));
 					break;
 				// Also covers any Known name without its own case.
 				default:
 					// icon_info / icon_question and the rest: a barely-there pulse.
-					Run(p.Scale, ScaleTransform.ScaleXProperty, Keys(Short, 1, 1.14, 1));
-					Run(p.Scale, ScaleTransform.ScaleYProperty, Keys(Short, 1, 1.14, 1));
+					Run(parts.Scale, ScaleTransform.ScaleXProperty, Keys(Short, 1, 1.14, 1));
+					Run(parts.Scale, ScaleTransform.ScaleYProperty, Keys(Short, 1, 1.14, 1));
 					break;
 			}
 		}
@@ -160,25 +160,25 @@ namespace Garvira.Launcher.Controls
 			TranslateTransform move = new();
 			// Scale and rotate run before the translate, so offsets stay in screen units rather
 			// than turning with the glyph.
-			Parts p = new(scale, rotate, move,
+			Parts parts = new(scale, rotate, move,
 				new TransformGroup { Children = { scale, rotate, move } });
 			// Centre origin makes rotation and scaling pivot on the glyph's middle.
 			icon.RenderTransformOrigin = new Point(0.5, 0.5);
-			icon.RenderTransform = p.Group;
-			icon.SetValue(PartsProperty, p);
-			return p;
+			icon.RenderTransform = parts.Group;
+			icon.SetValue(PartsProperty, parts);
+			return parts;
 		}
 
 		private static DoubleAnimationUsingKeyFrames Keys(Duration duration, params double[] values)
 		{
-			DoubleAnimationUsingKeyFrames a = new() { Duration = duration };
+			DoubleAnimationUsingKeyFrames animation = new() { Duration = duration };
 			for (int i = 0; i < values.Length; i++)
 			{
-				a.KeyFrames.Add(new EasingDoubleKeyFrame(values[i],
+				animation.KeyFrames.Add(new EasingDoubleKeyFrame(values[i],
 					KeyTime.FromPercent(i / (double)(values.Length - 1)),
 					new SineEase { EasingMode = EasingMode.EaseInOut }));
 			}
-			return a;
+			return animation;
 		}
 
 		private static void Run(Animatable target, DependencyProperty property, AnimationTimeline animation)

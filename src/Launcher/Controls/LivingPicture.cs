@@ -152,7 +152,7 @@ public sealed class LivingPicture : Grid
                 LoopSeconds = loop;
             });
 
-            var row = Array.Empty<uint>();
+            var framePixels = Array.Empty<uint>();
             var clock = Stopwatch.StartNew();
             double due = 0;
             var index = 0;
@@ -167,7 +167,7 @@ public sealed class LivingPicture : Grid
                     due = clock.ElapsedMilliseconds;
                 }
                 var source = frames[index];
-                Composite(source, canvas, width, height, ref row);
+                Composite(source, canvas, width, height, ref framePixels);
                 var wait = due - clock.ElapsedMilliseconds;
                 if (wait > 0) Thread.Sleep((int)wait);
                 else if (wait < -500) due = clock.ElapsedMilliseconds;
@@ -197,21 +197,21 @@ public sealed class LivingPicture : Grid
     /// Draws one GIF frame at its offset over the canvas of the logical screen; AvatarAnimation
     /// composites its frames the same way.
     /// </summary>
-    internal static void Composite(BitmapFrame source, uint[] canvas, int width, int height, ref uint[] row)
+    internal static void Composite(BitmapFrame source, uint[] canvas, int width, int height, ref uint[] framePixels)
     {
-        var left = Convert.ToInt32(source.Metadata is BitmapMetadata m ? m.GetQuery("/imgdesc/Left") ?? 0 : 0);
-        var top = Convert.ToInt32(source.Metadata is BitmapMetadata m2 ? m2.GetQuery("/imgdesc/Top") ?? 0 : 0);
+        var left = Convert.ToInt32(source.Metadata is BitmapMetadata leftMetadata ? leftMetadata.GetQuery("/imgdesc/Left") ?? 0 : 0);
+        var top = Convert.ToInt32(source.Metadata is BitmapMetadata topMetadata ? topMetadata.GetQuery("/imgdesc/Top") ?? 0 : 0);
         var rgba = new FormatConvertedBitmap(source, PixelFormats.Bgra32, null, 0);
         var frameWidth = rgba.PixelWidth;
         var frameHeight = rgba.PixelHeight;
-        // The row buffer only grows and is reused across frames.
-        if (row.Length < frameWidth * frameHeight) row = new uint[frameWidth * frameHeight];
-        rgba.CopyPixels(row, frameWidth * 4, 0);
+        // The frame buffer only grows and is reused across frames.
+        if (framePixels.Length < frameWidth * frameHeight) framePixels = new uint[frameWidth * frameHeight];
+        rgba.CopyPixels(framePixels, frameWidth * 4, 0);
         for (var y = 0; y < frameHeight && top + y < height; y++)
         {
             // Clips each row at the right edge of the canvas. The loop condition drops
             // rows below the bottom edge.
-            var from = row.AsSpan(y * frameWidth, Math.Min(frameWidth, width - left));
+            var from = framePixels.AsSpan(y * frameWidth, Math.Min(frameWidth, width - left));
             var to = canvas.AsSpan((top + y) * width + left, from.Length);
             // Fully transparent pixels keep what the canvas already holds.
             for (var x = 0; x < from.Length; x++) if (from[x] >> 24 != 0) to[x] = from[x];

@@ -95,16 +95,13 @@ public static class PointerGlow
 
     private static bool CursorOver(ButtonBase button)
     {
-        UIElement root;
         // An invisible, detached or inactive-window button, or an unreadable cursor position,
         // counts as not under the pointer.
         if (!button.IsVisible
-            || PresentationSource.FromVisual(button) is not { RootVisual: UIElement surface }
+            || PresentationSource.FromVisual(button) is not { RootVisual: UIElement root }
             || (Window.GetWindow(button) is { } window && !window.IsActive)
             || !GetCursorPos(out var point))
             return false;
-
-        root = surface;
 
         try
         {

@@ -323,8 +323,8 @@ public partial class LauncherViewModel : ObservableObject
                 var message = error.Message;
                 // The notice keeps only the text before " Журнал: ", while the log gets the full
                 // message: "Build failed. Журнал: …" shows as "Build failed.".
-                var note = message.IndexOf(" Журнал: ", StringComparison.Ordinal);
-                Notice = note >= 0 ? message[..note] : message;
+                var logMarker = message.IndexOf(" Журнал: ", StringComparison.Ordinal);
+                Notice = logMarker >= 0 ? message[..logMarker] : message;
                 Logs.Append("Ошибка автоматического обновления: " + error.Message);
             }
         }

@@ -311,16 +311,16 @@ public partial class LauncherViewModel : ObservableObject
                 cancellation.Token.ThrowIfCancellationRequested();
                 SessionLog sessionLog = new(_paths.LogsDirectory, "client-launch");
                 // Журнал самой Godot пишется в отдельный файл: его удерживает сама игра.
-                ProcessCommand typedCommand = _paths.ClientCommand(sessionLog.FilePath + ".game.log");
+                ProcessCommand clientCommand = _paths.ClientCommand(sessionLog.FilePath + ".game.log");
                 // The with-expression replaces the whole Environment of the command, so it holds
                 // only this one variable.
                 if (credentialPath is not null)
-                    typedCommand = typedCommand with
+                    clientCommand = clientCommand with
                     {
                         Environment = new Dictionary<string, string>
                             { ["GARVIRA_GAME_JOIN_FILE"] = credentialPath }
                     };
-                return (sessionLog, typedCommand);
+                return (sessionLog, clientCommand);
             }, cancellation.Token);
             try
             {
@@ -377,8 +377,8 @@ public partial class LauncherViewModel : ObservableObject
             Logs.Append("Клиент запущен. PID " + _client.ProcessId + ". Адрес: " + Endpoint);
             result = "Игра запущена";
             // The profile setting is read off the UI thread.
-            bool hideAfterSpeechStop = await Task.Run(() => _paths.Profile.MinimizeLauncherOnPlay);
-            if (hideAfterSpeechStop)
+            bool minimizeOnPlay = await Task.Run(() => _paths.Profile.MinimizeLauncherOnPlay);
+            if (minimizeOnPlay)
                 MinimizeRequested?.Invoke();
         }
         catch (OperationCanceledException)

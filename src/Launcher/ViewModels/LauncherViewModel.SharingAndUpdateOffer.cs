@@ -163,10 +163,10 @@ public partial class LauncherViewModel
         // The queue keeps at most four one-second samples, so speed covers about the last three
         // seconds. For example, 3145728 bytes over 3 s gives 1 MB/s. With a single fresh sample
         // the span is under 0.5 s and speed stays 0.
-        var (timeS, sentS) = _sharingSamples.Peek();
-        var seconds = Stopwatch.GetElapsedTime(timeS, now).TotalSeconds;
+        var (oldestTime, oldestSent) = _sharingSamples.Peek();
+        var seconds = Stopwatch.GetElapsedTime(oldestTime, now).TotalSeconds;
         // Math.Max keeps the speed at zero or above if the counter ever goes backwards.
-        var speed = seconds > 0.5 ? Math.Max(0, sent - sentS) / seconds : 0;
+        var speed = seconds > 0.5 ? Math.Max(0, sent - oldestSent) / seconds : 0;
         var players = seeder?.ActivePlayers ?? 0;
         (SharingFooterState, SharingFooterText) = SharingFooterLine(seeder?.Connectable, ClientRunning, players, speed, (int)(InGameBytes / 1024));
         // This is true only in the Online state; Limited, Unknown and Offline count as inactive.

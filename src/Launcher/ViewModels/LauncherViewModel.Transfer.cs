@@ -313,8 +313,8 @@ public partial class LauncherViewModel : ObservableObject
                 ? Math.Clamp(100.0 * update.CompletedBytes / update.TotalBytes, 0, 100) : (double?)null;
             if (_launchCheckPercent is { } percent) TransferPercent = percent;
             UpdateProgress = PublicLaunchSteps.GetValueOrDefault(update.Stage, update.Stage)
-                + (_launchCheckPercent is { } percent2
-                    ? " (" + Math.Floor(percent2).ToString("0") + "%)"
+                + (_launchCheckPercent is { } checkPercent
+                    ? " (" + Math.Floor(checkPercent).ToString("0") + "%)"
                     : "");
             OnPropertyChanged(nameof(TransferIndeterminate));
             launch.Report(update);

@@ -34,7 +34,7 @@ public partial class LauncherViewModel : ObservableObject
 	private bool _checkingUpdates;
 	private bool _hasClient;
 	private string? _lastUpdateKey;
-	private Task<(bool Answered, int Players)?>? _worldStatus;
+	private Task<(bool Online, int Players)?>? _worldStatus;
 	private DateTimeOffset _worldNextCheck;
 	private CancellationTokenSource? _verificationCancellation;
 	private DateTimeOffset _lastSessionCheck;
