@@ -196,7 +196,7 @@ public sealed class ClosedAdmissionClient : IDisposable
         // can succeed.
         if (_trust is null ||
             !_trust.Matches(scope) ||
-            Integer(root, "AdmissionVersion") != 1 ||
+            Integer(root, "AdmissionVersion") != ClosedTestAdmissionTicket.AdmissionVersion ||
             Text(root, "Transport") != "enet-dtls" ||
             Text(root, "TransportAuthentication") !=
             "private-ca-hostname-v1" ||

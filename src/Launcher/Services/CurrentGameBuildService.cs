@@ -176,7 +176,7 @@ public sealed class CurrentGameBuildService(
             || localPercent > 100) return false;
         // Each stage maps 0–100% onto its own band. dotnet_publish_project at 50% gives 50 + 6 *
         // 50 / 100 = 53. savepack at 100% gives 65.
-        var (loweredOverall, scale) = match.Groups[2].Value switch
+        var (bandStart, scale) = match.Groups[2].Value switch
         {
             "update_scripts_classes" => (45.0, 5.0),
             "dotnet_publish_project" => (50.0, 6.0),
@@ -184,7 +184,7 @@ public sealed class CurrentGameBuildService(
             _ => (0.0, 0.0),
         };
         status = new OperationUpdate(
-            "Подготовка ресурсов игры", "", 0, 0, 0, "", loweredOverall + scale * localPercent / 100);
+            "Подготовка ресурсов игры", "", 0, 0, 0, "", bandStart + scale * localPercent / 100);
         return true;
     }
 

@@ -46,7 +46,7 @@ public sealed class EnvironmentProbe(LauncherPaths paths, ProcessRunner runner)
             // Commands resolved through PATH are run with an 8-second limit. Any failure yields an
             // empty version.
             var result = await _runner.RunCaptureOnlyAsync(command, TimeSpan.FromSeconds(8));
-            return result.Item1;
+            return result.Output;
         }
         catch { return string.Empty; }
     }

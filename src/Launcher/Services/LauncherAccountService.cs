@@ -502,7 +502,7 @@ public sealed partial class LauncherAccountService : IDisposable
             || (!IsLocalPreview && !Current.BackendVerified))
             throw new InvalidOperationException("Сервер не подтвердил аккаунт для игрового входа.");
         var client = new ServerHostClient(profiles.WorkspaceRoot);
-        HostReply ticket = await client.SendAsync(new(
+        HostReply reply = await client.SendAsync(new(
             "join",
             0,
             IsLocalPreview,
@@ -511,11 +511,11 @@ public sealed partial class LauncherAccountService : IDisposable
             token);
         if (generation != _sessionGeneration || Current is null)
             throw new InvalidOperationException("Вход завершён во время подготовки игры.");
-        if (!ticket.Accepted || string.IsNullOrEmpty(ticket.Ticket))
-            throw new InvalidOperationException(ticket.Message);
+        if (!reply.Accepted || string.IsNullOrEmpty(reply.Ticket))
+            throw new InvalidOperationException(reply.Message);
         return GameJoinCredential.WriteHandoff(
             profiles.WorkspaceRoot,
-            ticket.Ticket);
+            reply.Ticket);
     }
 
     public async Task<PublicGameAdmission> PreparePublicAdmissionAsync(
@@ -978,7 +978,7 @@ public sealed partial class LauncherAccountService : IDisposable
                 // cancels the launch.
                 token.ThrowIfCancellationRequested(); sessionToken.ThrowIfCancellationRequested();
                 if (_clientDownloadsDisposed || generation != _sessionGeneration || bearer != _token
-                    || _activePublicLaunchId != launchId || Current is not { BackendVerified: true } at || at.Id != selected.Id)
+                    || _activePublicLaunchId != launchId || Current is not { BackendVerified: true } current || current.Id != selected.Id)
                     throw new InvalidOperationException("Public launch account changed.");
             }
             CheckSession();
@@ -1025,7 +1025,7 @@ public sealed partial class LauncherAccountService : IDisposable
         // start.
         bool Same()
             => generation == _sessionGeneration && _token == bearer
-                && Current is { BackendVerified: true } at && at.Id == selected.Id;
+                && Current is { BackendVerified: true } current && current.Id == selected.Id;
         var session = await VerifyAsync(token); token.ThrowIfCancellationRequested();
         if (!session.Success || session.Account?.Id != selected.Id || !Same())
             throw new InvalidOperationException("Website account changed before game admission.");

@@ -134,10 +134,10 @@ public sealed class LauncherPresenceService : IDisposable
 
     private async Task RunAsync()
     {
-        Session? remove = null;
-        var remoteAt = _clock.GetTimestamp();
+        Session? active = null;
+        var waitStartedAt = _clock.GetTimestamp();
         TimeSpan wait = TimeSpan.Zero;
-        var revoked = false; object? failure = null; var attempts = 0;
+        var revoked = false; Exception? failure = null; var attempts = 0;
         try
         {
             while (!_stopping.IsCancellationRequested)
@@ -146,25 +146,25 @@ public sealed class LauncherPresenceService : IDisposable
                 lock (_gate) session = _desired;
                 // Sessions compare by reference, so a newLogin with the same credentials still
                 // disconnects the old instance and starts a new one.
-                if (!ReferenceEquals(remove, session))
+                if (!ReferenceEquals(active, session))
                 {
-                    if (remove is not null)
+                    if (active is not null)
                     {
-                        await DisconnectAsync(remove).ConfigureAwait(false);
+                        await DisconnectAsync(active).ConfigureAwait(false);
                     }
 
-                    remove = session; attempts = 0; revoked = false;
-                    wait = TimeSpan.Zero; remoteAt = _clock.GetTimestamp();
+                    active = session; attempts = 0; revoked = false;
+                    wait = TimeSpan.Zero; waitStartedAt = _clock.GetTimestamp();
                 }
 
-                if (remove is null || revoked)
+                if (active is null || revoked)
                 {
                     await _wake.WaitAsync(_stopping.Token).ConfigureAwait(false);
                     continue;
                 }
 
                 // Example: wait 25 s and 10 s since the last reply leaves 15 s.
-                var due = wait - _clock.GetElapsedTime(remoteAt);
+                var due = wait - _clock.GetElapsedTime(waitStartedAt);
                 if (due > TimeSpan.Zero)
                 {
                     using var delay = new CancellationTokenSource(due, _clock);
@@ -181,7 +181,7 @@ public sealed class LauncherPresenceService : IDisposable
                     // Checking and publishing under the lock together means any session change
                     // after this point sees _request and cancels it; publishing outside the lock
                     // could miss that cancel.
-                    if (!ReferenceEquals(remove, _desired) || _stopped)
+                    if (!ReferenceEquals(active, _desired) || _stopped)
                     {
                         continue;
                     }
@@ -191,11 +191,11 @@ public sealed class LauncherPresenceService : IDisposable
 
                 try
                 {
-                    var result = await SendAsync(remove, false, request.Token).ConfigureAwait(false);
+                    var result = await SendAsync(active, false, request.Token).ConfigureAwait(false);
                     lock (_gate)
                     {
                         // Disconnect while in flight; never block a later login.
-                        if (!ReferenceEquals(remove, _desired) || _stopped)
+                        if (!ReferenceEquals(active, _desired) || _stopped)
                         {
                             continue;
                         }
@@ -204,7 +204,7 @@ public sealed class LauncherPresenceService : IDisposable
                         // blocked until a call with newLogin, and the loop idles at the wait
                         // above.
                         revoked = result.Status is HttpStatusCode.BadRequest or HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden or HttpStatusCode.Conflict;
-                        if (revoked) { _blockedAccount = remove.Account; _blockedToken = remove.Token; }
+                        if (revoked) { _blockedAccount = active.Account; _blockedToken = active.Token; }
                         Volatile.Write(ref _state, revoked ? (int)LauncherPresenceState.Degraded :
                             result.Confirmed ? (int)LauncherPresenceState.Online : (int)LauncherPresenceState.Starting);
                     }
@@ -216,7 +216,7 @@ public sealed class LauncherPresenceService : IDisposable
                     wait = result.Confirmed ? TimeSpan.FromSeconds(25) :
                         TimeSpan.FromSeconds(Math.Max(25 * (1 << (attempts - 1)), result.RetryAfterSeconds));
                     // The next interval counts from the reply, not from the send.
-                    remoteAt = _clock.GetTimestamp();
+                    waitStartedAt = _clock.GetTimestamp();
                 }
                 catch (OperationCanceledException) when (request.IsCancellationRequested)
                 {
@@ -229,7 +229,7 @@ public sealed class LauncherPresenceService : IDisposable
                     // since those are not cancellations of request.
                     lock (_gate)
                     {
-                        if (ReferenceEquals(remove, _desired) && !_stopped)
+                        if (ReferenceEquals(active, _desired) && !_stopped)
                         {
                             Volatile.Write(ref _state, (int)LauncherPresenceState.Starting);
                         }
@@ -237,7 +237,7 @@ public sealed class LauncherPresenceService : IDisposable
 
                     attempts = Math.Min(3, attempts + 1);
                     wait = TimeSpan.FromSeconds(25 * (1 << (attempts - 1)));
-                    remoteAt = _clock.GetTimestamp();
+                    waitStartedAt = _clock.GetTimestamp();
                 }
                 finally
                 {
@@ -249,9 +249,9 @@ public sealed class LauncherPresenceService : IDisposable
         catch (OperationCanceledException) when (_stopping.IsCancellationRequested) { }
         catch (Exception ex) { failure = ex; }
 
-        if (remove is not null)
+        if (active is not null)
         {
-            await DisconnectAsync(remove).ConfigureAwait(false);
+            await DisconnectAsync(active).ConfigureAwait(false);
         }
 
         // Also covers an unexpected exit, so later ConfirmSession calls are ignored.
@@ -262,7 +262,7 @@ public sealed class LauncherPresenceService : IDisposable
         // With _stopped set under the lock, no caller reaches Wake or _stopping again.
         _wake.Dispose(); _stopping.Dispose();
         // Rethrows with the original stack, faulting the task StopAsync returns.
-        if (failure is not null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture((Exception)failure).Throw();
+        if (failure is not null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(failure).Throw();
     }
 
     private async Task DisconnectAsync(Session session)

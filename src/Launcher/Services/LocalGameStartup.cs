@@ -31,8 +31,8 @@ public sealed class LocalGameStartup(DesktopProfileStore profiles) {
         }
         // Polls every 300 ms for up to 600 s. The port is reloaded each round, so profile changes
         // are picked up.
-        var deadlineFallback = DateTimeOffset.UtcNow.AddSeconds(600);
-        while (DateTimeOffset.UtcNow < deadlineFallback) { token.ThrowIfCancellationRequested(); var startup = await probe.CheckAsync(profiles.Load().Port, token); if (startup.Ready) return; await Task.Delay(300, token); }
+        var deadline = DateTimeOffset.UtcNow.AddSeconds(600);
+        while (DateTimeOffset.UtcNow < deadline) { token.ThrowIfCancellationRequested(); var startup = await probe.CheckAsync(profiles.Load().Port, token); if (startup.Ready) return; await Task.Delay(300, token); }
         throw new IOException("Локальный сервер не подтвердил готовность. Откройте его панель и журнал.");
     }
 }

@@ -328,7 +328,7 @@ public sealed class PublicGameLaunchService : IDisposable
     public const string CheckStage = "Проверка установленного выпуска";
     private readonly LauncherPaths paths;
     private readonly LauncherAccountService accounts;
-    private readonly PublicGameTicketClient issuer = new(null, null, (TimeSpan?)null);
+    private readonly PublicGameTicketClient issuer = new(null, null, null);
     private InstalledGameRelease? release;
     private bool disposed;
 

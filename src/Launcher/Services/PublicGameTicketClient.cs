@@ -71,14 +71,14 @@ public sealed class PublicGameTicketClient : IPublicGameTicketIssuer, IDisposabl
             deadline.CancelAfter(_timeout);
         }
         catch { _physical.Release(); throw; }
-        var callerCancellation = deadline.Token;
+        var deadlineToken = deadline.Token;
         // From here the physical task owns the deadline source and the semaphore slot.
         var physical = RequestPhysicalAsync(bearer, policy, account, deadline);
         try
         {
             // Returns to the caller when the deadline fires, even if the physical task is still
             // running.
-            return await physical.WaitAsync(callerCancellation);
+            return await physical.WaitAsync(deadlineToken);
         }
         catch
         {

@@ -378,10 +378,9 @@ public sealed partial class SiteClientDownloadClient(HttpClient http, string pub
         {
             // The chunk index comes from an installed copy with the same hash, then from a
             // verified blob, and is downloaded only as a last resort.
-            var local = LocalCopy(gameRoot, installed, indexFile)
+            byte[] indexBytes = LocalCopy(gameRoot, installed, indexFile)
                 ?? (Ready(GameReleaseDelta.BlobPath(directory, indexFile.Sha256), indexFile, true)
                     ? await File.ReadAllBytesAsync(GameReleaseDelta.BlobPath(directory, indexFile.Sha256), token) : null);
-            byte[] indexBytes = local;
             if (indexBytes is null)
             {
                 // Its size becomes total so progress has a denominator while it downloads.
