@@ -8,7 +8,7 @@ using System.Text.Json;
 namespace Garvira.Launcher.Services.Sharing;
 
 /// <summary>
-/// Peer meeting: bind a port, STUN-whoami, swap over the control channel, punch, adopt sockets (D-04..D-06).
+/// Peer meeting: bind a port, STUN-whoami, swap over the control channel, punch, adopt sockets.
 /// Stateless over an injected HttpClient and token.
 /// </summary>
 public class PeerMeeting
@@ -28,7 +28,7 @@ public class PeerMeeting
         this.bearer = bearer;
     }
 
-    /// <summary>Bind + listen BEFORE anything is advertised (LESSONS §4a.17). Port 0 = ephemeral.</summary>
+    /// <summary>Bind + listen BEFORE anything is advertised. Port 0 = ephemeral.</summary>
     public static Socket Bind(AddressFamily family, int port = 0)
     {
         Socket socket = new Socket(family, SocketType.Stream, ProtocolType.Tcp);
@@ -47,7 +47,7 @@ public class PeerMeeting
         }
     }
 
-    /// <summary>GET whoami through the port itself (LESSONS §4.9/§4a.24); point-checked host via the SocketsHttpHandler (LESSONS §4a.25).</summary>
+    /// <summary>GET whoami through the port itself; point-checked host via the SocketsHttpHandler.</summary>
     public virtual async Task<IPEndPoint> WhoAmIAsync(int localPort, CancellationToken token)
     {
         SocketsHttpHandler handler = new SocketsHttpHandler
@@ -75,11 +75,11 @@ public class PeerMeeting
         // yields null and the throw below.
         using JsonDocument reply = JsonDocument.Parse(await response.Content.ReadAsByteArrayAsync(token));
         IPEndPoint mapping = PeerMeeting.Endpoint(reply.RootElement);
-        if (mapping is null) { throw new InvalidOperationException("whoami returned no valid endpoint"); } // LESSONS §4a.8
+        if (mapping is null) { throw new InvalidOperationException("whoami returned no valid endpoint"); }
         return mapping;
     }
 
-    /// <summary>Exactly the shape-validated endpoint record or null — one gate for both parse sites (LESSONS §4a.8).</summary>
+    /// <summary>Exactly the shape-validated endpoint record or null — one gate for both parse sites.</summary>
     public static IPEndPoint? Endpoint(JsonElement root) =>
         root.TryGetProperty("address", out JsonElement raw) && root.TryGetProperty("port", out JsonElement port) && port.TryGetInt32(out int number)
             && number > 1023 && number < 65536 && IPAddress.TryParse(raw.GetString(), out IPAddress? address)
@@ -87,7 +87,7 @@ public class PeerMeeting
             ? new IPEndPoint(address, number)
             : null;
 
-    /// <summary>Simultaneous open (D-04): connect the bound port until joined, or the window expires. Null when no one joined — check, then fail or relay. Sweep: every joined socket is handed to each and stays the caller's; the sweep ends when the window closes (LESSONS §4a.14).</summary>
+    /// <summary>Simultaneous open: connect the bound port until joined, or the window expires. Null when no one joined — check, then fail or relay. Sweep: every joined socket is handed to each and stays the caller's; the sweep ends when the window closes.</summary>
     public static async Task<Socket?> PunchAsync(int localPort, IPEndPoint remote, TimeSpan window, CancellationToken token, Action<Socket>? each = null)
     {
         using CancellationTokenSource deadline = CancellationTokenSource.CreateLinkedTokenSource(token);
@@ -99,7 +99,7 @@ public class PeerMeeting
         {
             // In sweep mode nothing is disposed here; every socket goes to each, and won only
             // records the first.
-            if (each is not null) { each(socket); won.TrySetResult(socket); } // ownership moves to the caller (LESSONS §4a.14 sweep contract)
+            if (each is not null) { each(socket); won.TrySetResult(socket); } // ownership moves to the caller (sweep contract)
             else if (!won.TrySetResult(socket)) { socket.Dispose(); }
         }
         // Listener and dialers share localPort, so the remote sees the same mapped port whichever
@@ -115,8 +115,8 @@ public class PeerMeeting
                     Socket socket;
                     try { socket = await listener.AcceptAsync(deadline.Token); }
                     catch (Exception exception) when (exception is OperationCanceledException or SocketException or ObjectDisposedException) { break; }
-                    // Listener pool: conformance replaces the peer's port generation with connections arriving from the mapped IP — accepting only the advertised port can end at /offer-expired (§4a.37/§4a.41).
-                    if ((socket.RemoteEndPoint as IPEndPoint) is IPEndPoint remoteEndPoint && (remoteEndPoint.Address.Equals(remote.Address) || (remoteEndPoint.Address.IsIPv4MappedToIPv6 && remoteEndPoint.Address.MapToIPv4().Equals(remote.Address))))
+                    // Listener pool: conformance replaces the peer's port generation with connections arriving from the mapped IP — accepting only the advertised port can end at /offer-expired.
+                    if (socket.RemoteEndPoint is IPEndPoint remoteEndPoint && (remoteEndPoint.Address.Equals(remote.Address) || (remoteEndPoint.Address.IsIPv4MappedToIPv6 && remoteEndPoint.Address.MapToIPv4().Equals(remote.Address))))
                     {
                         // Only the source address is compared, IPv4-mapped IPv6 included; the
                         // source port may differ from remote.Port.
@@ -136,7 +136,7 @@ public class PeerMeeting
                     try
                     {
                         using CancellationTokenSource attempt = CancellationTokenSource.CreateLinkedTokenSource(deadline.Token);
-                        attempt.CancelAfter(TimeSpan.FromSeconds(1)); // LESSONS §4a.32: one blocked TCP SYN cannot spend the single 10 s conformance punch budget
+                        attempt.CancelAfter(TimeSpan.FromSeconds(1)); // one blocked TCP SYN cannot spend the single 10 s conformance punch budget
                         await socket.ConnectAsync(remote, attempt.Token);
                         take(socket);
                         break;
@@ -147,7 +147,7 @@ public class PeerMeeting
                     try { await Task.Delay(250, deadline.Token); } catch (OperationCanceledException) { break; }
                 }
             }, CancellationToken.None);
-            object? loser = null;
+            object? failure = null;
             Socket? result = null;
             try
             {
@@ -159,7 +159,7 @@ public class PeerMeeting
                 }
                 catch (OperationCanceledException) when (!token.IsCancellationRequested) { result = null; }
             }
-            catch (Exception exception) { loser = exception; }
+            catch (Exception exception) { failure = exception; }
             // Cancel before disposing the listener so both loops see cancellation and exit instead
             // of retrying.
             deadline.Cancel();
@@ -172,7 +172,7 @@ public class PeerMeeting
             {
                 won.Task.Result.Dispose(); // a late-won socket must not leak past a caller cancellation
             }
-            if (loser is not null) { if (loser is Exception infrastructure) { System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(infrastructure).Throw(); } throw (Exception)loser; }
+            if (failure is not null) { if (failure is Exception infrastructure) { System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(infrastructure).Throw(); } throw (Exception)failure; }
             return result;
         }
         finally
@@ -181,34 +181,34 @@ public class PeerMeeting
         }
     }
 
-    /// <summary>ACK-required control POST; a 401/403 throws AuthenticationException so the session blocks sharing (LESSONS §4.6).</summary>
+    /// <summary>ACK-required control POST; a 401/403 throws AuthenticationException so the session blocks sharing.</summary>
     internal async Task<JsonDocument> CallAsync(HttpMethod method, string path, object? body, CancellationToken token)
     {
         using HttpRequestMessage request = new HttpRequestMessage(method, path);
         string value = bearer() ?? "";
         System.Diagnostics.Debug.WriteLine(Launcher.Services.AppDiagnostics.MaskAuth(string.Concat(method.Method, ' ', path, ' ', value)));
-        request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", value); // request copy only (LESSONS §4a.5)
+        request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", value); // request copy only
         if (body is not null)
         {
             request.Content = System.Net.Http.Json.JsonContent.Create(body);
         }
         using HttpResponseMessage response = await site.SendAsync(request, token);
-        byte[] text = await response.Content.ReadAsByteArrayAsync(token); // §4a.9
+        byte[] text = await response.Content.ReadAsByteArrayAsync(token);
         // Both 401 and 403 map to AuthenticationException; every other non-2xx status becomes
         // InvalidOperationException.
         if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized || response.StatusCode == System.Net.HttpStatusCode.Forbidden)
         {
-            throw new AuthenticationException("tokens.ValidateTokenUnsuccessful"); // the caller distinguishes auth from infrastructure (§4a.6)
+            throw new AuthenticationException("tokens.ValidateTokenUnsuccessful"); // the caller distinguishes auth from infrastructure
         }
         if ((int)response.StatusCode < 200 || (int)response.StatusCode > 299)
         {
-            throw new InvalidOperationException(string.Concat("control POST ", path)); // the call site names the state (LESSONS §4.4); infrastructure always surfaces (§4a.6)
+            throw new InvalidOperationException(string.Concat("control POST ", path)); // the call site names the state; infrastructure always surfaces
         }
         // The caller owns the returned JsonDocument and must dispose it.
         return JsonDocument.Parse(text);
     }
 
-    /// <summary>Exactly 32 hex characters (RFC 4122 discipline, LESSONS §4.7 / §4a.10).</summary>
+    /// <summary>Exactly 32 hex characters (RFC 4122 discipline).</summary>
     internal static bool Hex32(string text) =>
         text is not null && text.Length == 32 && text.All(Uri.IsHexDigit);
 }

@@ -2,7 +2,7 @@ using System.Security.Cryptography;
 
 namespace Garvira.Launcher.Services.Sharing;
 
-/// <summary>Peer Pass verification (LESSONS §4a.16) against a pinned ECDSA P-256 public key.</summary>
+/// <summary>Peer Pass verification against a pinned ECDSA P-256 public key.</summary>
 public static partial class PeerPass
 {
     /// <summary>The public half of the Vault signing key, shipped in the launcher binary.</summary>

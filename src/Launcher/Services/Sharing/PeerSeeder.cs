@@ -204,14 +204,14 @@ public sealed class PeerSeeder : IAsyncDisposable
         try
         {
             var signedText = File.ReadAllBytes(Path.Combine(gameRoot, "garvira-release.json"));
-            var signature = JsonSerializer.Deserialize<SignedArtifact>(signedText, DesktopProfileStore.JsonOptions);
-            if (signature is null) return false;
-            var containerUpdate = SignedUpdate.Verify(signature,
+            var envelope = JsonSerializer.Deserialize<SignedArtifact>(signedText, DesktopProfileStore.JsonOptions);
+            if (envelope is null) return false;
+            var artifact = SignedUpdate.Verify(envelope,
                 "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEnHqVU2/+EWYJXWvlDA82Ux7llyWmhwCi21KF9a4ZGF/QxR/ixqt92o3fZLLeOBF9cKhO5oIupl0T248ip5N6rg==");
-            var containerText = File.ReadAllBytes(Path.Combine(gameRoot, "garvira-files.json"));
-            var currentRelease = GameReleaseDelta.ReadTarget(containerText, containerUpdate);
+            var filesBytes = File.ReadAllBytes(Path.Combine(gameRoot, "garvira-files.json"));
+            var currentRelease = GameReleaseDelta.ReadTarget(filesBytes, artifact);
             // Lower-casing keeps the pass check and the inbox query on one form of the hash.
-            release = containerUpdate.InstalledFilesSha256.ToLowerInvariant();
+            release = artifact.InstalledFilesSha256.ToLowerInvariant();
             files = new(StringComparer.OrdinalIgnoreCase);
             // When several paths share one hash, TryAdd keeps the first path.
             foreach (var item in currentRelease.Files)
@@ -435,9 +435,9 @@ public sealed class PeerSeeder : IAsyncDisposable
             .GroupBy(pair => pair[0].Trim(), StringComparer.OrdinalIgnoreCase)
             .ToDictionary(group => group.Key, group => group.First()[1].Trim(),
                 StringComparer.OrdinalIgnoreCase);
-        var path = request[1].StartsWith("/garvira/blobs/", StringComparison.Ordinal)
+        var sha256 = request[1].StartsWith("/garvira/blobs/", StringComparison.Ordinal)
             ? request[1][15..] : "";
-        if (path.Length != 64 || !path.All(Uri.IsHexDigit))
+        if (sha256.Length != 64 || !sha256.All(Uri.IsHexDigit))
         {
             await Plain(stream, 404, "", token);
             return false;
@@ -448,7 +448,7 @@ public sealed class PeerSeeder : IAsyncDisposable
             await Plain(stream, 403, "", token);
             return false;
         }
-        if (!files.TryGetValue(path, out var file))
+        if (!files.TryGetValue(sha256, out var file))
         {
             await Plain(stream, 404, "", token);
             return false;
@@ -456,7 +456,7 @@ public sealed class PeerSeeder : IAsyncDisposable
         sending.AddOrUpdate(who, 1, (_, count) => count + 1);
         try
         {
-            return await SendFileAsync(stream, file.Path, file.Bytes, path,
+            return await SendFileAsync(stream, file.Path, file.Bytes, sha256,
                 headers.GetValueOrDefault("Range"), keepAlive, token);
         }
         finally
@@ -479,8 +479,8 @@ public sealed class PeerSeeder : IAsyncDisposable
             FileShare.Read | FileShare.Delete, 1, FileOptions.SequentialScan | FileOptions.Asynchronous);
         // The file is checked again at send time, because it could have changed since the table
         // was read. A size mismatch or an unknown identity gives a 404 and the connection closes.
-        if (source.Length != bytes || InstalledGameRelease.Identify(source.SafeFileHandle) is not { } one
-            || !VerifiedFileCache.Known(one, sha))
+        if (source.Length != bytes || InstalledGameRelease.Identify(source.SafeFileHandle) is not { } identity
+            || !VerifiedFileCache.Known(identity, sha))
         {
             await Plain(stream, 404, "", token);
             return false;
@@ -521,11 +521,11 @@ public sealed class PeerSeeder : IAsyncDisposable
             // partway through the body, after the headers were already sent.
             if (got == 0) throw new IOException("short file");
             await throttle.WaitAsync(got, token);
-            using var more = CancellationTokenSource.CreateLinkedTokenSource(token);
+            using var writeDeadline = CancellationTokenSource.CreateLinkedTokenSource(token);
             // The 30-second deadline covers only the write of this chunk, so time spent waiting on
             // the throttle never counts against the peer.
-            more.CancelAfter(TimeSpan.FromSeconds(30));
-            await stream.WriteAsync(buffer.AsMemory(0, got), more.Token);
+            writeDeadline.CancelAfter(TimeSpan.FromSeconds(30));
+            await stream.WriteAsync(buffer.AsMemory(0, got), writeDeadline.Token);
             Interlocked.Add(ref sent, got);
             remaining -= got;
         }
