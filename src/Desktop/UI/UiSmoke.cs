@@ -49,7 +49,7 @@ namespace Garvira.Desktop.UI
                     await Task.Delay(100);
                     window.UpdateLayout();
                 }
-                var issues = new List<object>();
+                var bounds = new List<object>();
                 var anyClipped=false;
                 // Every visible listed action must lie inside the content area.
                 foreach (var name in new[]{"GameDirectoryInput","BrowseGameDirectoryButton","ConfirmGameDirectoryButton","ClientButton","RetryButton","LoginButton","SettingsButtonTop","StartLocalButton","StopLocalButton","PortBox"}) {
@@ -60,23 +60,23 @@ namespace Garvira.Desktop.UI
                     // One element outside the content marks the whole size as clipped, which
                     // decides the return code.
                     anyClipped|=!inside;
-                    issues.Add(new {name,x=position.X,y=position.Y,width=element.ActualWidth,height=element.ActualHeight,fits=inside});
+                    bounds.Add(new {name,x=position.X,y=position.Y,width=element.ActualWidth,height=element.ActualHeight,fits=inside});
                 }
                 var resultPath = Path.Combine(directory,$"{product}-{width}x{height}-scale{uiScale.ToString(CultureInfo.InvariantCulture)}.png");
                 Render(window,resultPath);
                 // Record where the major workspace and console elements sit;
                 // missing or hidden ones are recorded rather than required.
-                var required = new[] {
+                var layoutElements = new[] {
                     "ClientWorkspace", "PreparationStatus", "PreparationConsole", "PreparationLog", "CompactGamePanel", "ServerConsole", "ConsoleList"
                 };
                 // A missing or hidden element is written with top -1 and height 0, so it never
                 // fails the run.
-                var requiredLayout=required.Select(name => window.FindName(name) is not FrameworkElement element || !element.IsVisible
+                var layout=layoutElements.Select(name => window.FindName(name) is not FrameworkElement element || !element.IsVisible
                     ? new {name,top=-1.0,height=0.0,containerHeight=content.ActualHeight}
                     : new {name,top=element.TranslatePoint(new Point(),content).Y,height=element.ActualHeight,containerHeight=content.ActualHeight}).ToArray();
                 // Keep the property name "clipped", because the return value reads it back by
                 // reflection.
-                result.Add(new {width,height,logicalScale=uiScale,clipped=anyClipped,bounds=issues,layout=requiredLayout,image=resultPath,initialImage=initialPath,caveat="Live WPF, simulated scaling. Initial and scrolled-to-primary-action captures; not physical per-monitor DPI."});
+                result.Add(new {width,height,logicalScale=uiScale,clipped=anyClipped,bounds,layout,image=resultPath,initialImage=initialPath,caveat="Live WPF, simulated scaling. Initial and scrolled-to-primary-action captures; not physical per-monitor DPI."});
             }
             var tabs = window.FindName(product.StartsWith("launcher") ? "SettingsTabs" : "WorkspaceTabs") as TabControl;
             // The sign-in and folder screens have no tab pass. Other products skip it only when
@@ -105,18 +105,18 @@ namespace Garvira.Desktop.UI
             // Render leaves no report.
             File.WriteAllText(Path.Combine(directory,$"{product}-ui.json"),JsonSerializer.Serialize(result,new JsonSerializerOptions{WriteIndented=true}));
             // Returns 1 when any size had a clipped control, otherwise 0.
-            return result.Any(result => (bool)result.GetType().GetProperty("clipped")!.GetValue(result)!) ? 1 : 0;
+            return result.Any(entry => (bool)entry.GetType().GetProperty("clipped")!.GetValue(entry)!) ? 1 : 0;
         }
-        internal static void Render(Window content, string path)
+        internal static void Render(Window window, string path)
         {
             // Rendering one device pixel per layout unit is unambiguous and
             // still represents every control, spacing, contrast and clipping failure.
             var factor = 1d;
             // The size is at least one pixel, so RenderTargetBitmap always gets a positive size
             // even before layout.
-            var width = Math.Max(1,(int)Math.Ceiling(content.ActualWidth*factor));
-            var height = Math.Max(1,(int)Math.Ceiling(content.ActualHeight*factor));
-            var target = new RenderTargetBitmap(width,height,96,96,System.Windows.Media.PixelFormats.Pbgra32); target.Render(content);
+            var width = Math.Max(1,(int)Math.Ceiling(window.ActualWidth*factor));
+            var height = Math.Max(1,(int)Math.Ceiling(window.ActualHeight*factor));
+            var target = new RenderTargetBitmap(width,height,96,96,System.Windows.Media.PixelFormats.Pbgra32); target.Render(window);
             var pixels = new byte[width*height*4];
             target.CopyPixels(pixels,width*4,0);
             // Alpha bytes are skipped, and only the first million colour bytes are examined. The
