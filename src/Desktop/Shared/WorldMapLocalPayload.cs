@@ -105,21 +105,21 @@ public static class WorldMapLocalPayload
         if (file.Length > 8 * 1024 * 1024)
             return null;
         using var document = JsonDocument.Parse(file);
-        JsonElement root2 = document.RootElement;
+        JsonElement receipt = document.RootElement;
         // The current build is accepted under any manifest hash. Failed attempts are only reused
         // when built from this exact manifest.
-        if (!root2.GetProperty("success").GetBoolean()
-            || root2.GetProperty("packageId").GetString() != PackageId
+        if (!receipt.GetProperty("success").GetBoolean()
+            || receipt.GetProperty("packageId").GetString() != PackageId
             || (requireCurrentManifest
-                && root2.GetProperty("manifestSha256").GetString()
+                && receipt.GetProperty("manifestSha256").GetString()
                     != ManifestHash)
-            || !root2.GetProperty("localTestsOnly").GetBoolean()
-            || root2.GetProperty("publicationAllowed").GetBoolean()
-            || root2.GetProperty("conversionRightsReady").GetBoolean())
+            || !receipt.GetProperty("localTestsOnly").GetBoolean()
+            || receipt.GetProperty("publicationAllowed").GetBoolean()
+            || receipt.GetProperty("conversionRightsReady").GetBoolean())
             return null;
         var result = new Dictionary<string, (long Bytes, string Sha256)>(
             StringComparer.OrdinalIgnoreCase);
-        foreach (JsonElement item in root2.GetProperty("files").EnumerateArray())
+        foreach (JsonElement item in receipt.GetProperty("files").EnumerateArray())
         {
             string? itemPath = item.GetProperty("path").GetString();
             // A bad path aborts the whole install instead of dropping the entry; a null path
