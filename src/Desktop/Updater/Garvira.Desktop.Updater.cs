@@ -53,14 +53,14 @@ internal static class PlayerGameUpdater
             // than choosing one.
             if (delta is not null && Value("--package") is not null)
                 throw new ArgumentException("Choose a package or a partial update.");
-            string installed = delta is not null
+            string keptBackup = delta is not null
                 ? await transaction.ApplyDeltaAsync(delta, artifact, RunInstalledProbe, signed, new InstallationProgress())
                 : await transaction.ApplyAsync(Value("--package")
                     ?? throw new ArgumentException("Package missing."), artifact, RunInstalledProbe, new InstallationProgress(), signed);
             // The report is written before pruning so the kept backup is recorded even if pruning
             // throws.
-            Report(true, "", false, backup: installed, version: artifact.Version);
-            try { transaction.PruneGameBackups(installed); }
+            Report(true, "", false, backup: keptBackup, version: artifact.Version);
+            try { transaction.PruneGameBackups(keptBackup); }
             catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidDataException) { }
             return 0;
 
